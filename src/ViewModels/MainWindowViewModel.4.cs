@@ -1,0 +1,665 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Layout;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using TradeJournal.Mt5;
+using TradeJournal.Models;
+using TradeJournal.Services;
+
+namespace TradeJournal.ViewModels;
+
+public sealed partial class MainWindowViewModel : ViewModelBase
+{
+    private async Task<SettingsDialogResult?> ShowSettingsDialogAsync()
+    {
+        var owner = GetMainWindow();
+        if (owner is null)
+        {
+            return null;
+        }
+
+        var prefixBox = new TextBox
+        {
+            Text = Document.Settings.TradeNumberPrefix,
+            PlaceholderText = "T"
+        };
+        var digitsBox = new NumericUpDown
+        {
+            Value = Document.Settings.MinimumDigits,
+            Minimum = 1,
+            Maximum = 12,
+            Increment = 1
+        };
+        var previewBlock = new TextBlock { Foreground = Avalonia.Media.Brushes.LightGray };
+        var errorBlock = new TextBlock { Foreground = Avalonia.Media.Brushes.Firebrick };
+        var pairSettings = Document.Settings.TradePairs.Select(pair => new TradePairSetting
+        {
+            Symbol = pair.Symbol,
+            IsVisible = pair.IsVisible,
+            IsFavorite = pair.IsFavorite
+        }).ToList();
+        var buyInTemplateBoxes = new List<TextBox>();
+        var whileTemplateBoxes = new List<TextBox>();
+        var exitTemplateBoxes = new List<TextBox>();
+        var okButton = new Button
+        {
+            Content = "Save",
+            IsDefault = true
+        };
+        okButton.Classes.Add("primary");
+        var cancelButton = new Button
+        {
+            Content = "Cancel",
+            IsCancel = true
+        };
+        var dialog = CreateDialogShell("Settings", 1040);
+        dialog.Height = 720;
+        dialog.MinWidth = 1040;
+        dialog.MinHeight = 720;
+        dialog.SizeToContent = SizeToContent.Manual;
+        StyleSettings(dialog);
+        SettingsDialogResult? result = null;
+        cancelButton.Click += (_, _) => dialog.Close();
+        prefixBox.PropertyChanged += (_, args) => UpdatePreview();
+        digitsBox.PropertyChanged += (_, args) => UpdatePreview();
+
+        void UpdatePreview()
+        {
+            var prefix = string.IsNullOrWhiteSpace(prefixBox.Text)
+                ? TradeNumberGenerator.DefaultPrefix
+                : prefixBox.Text!.Trim();
+            var digits = (int)(digitsBox.Value ?? TradeNumberGenerator.DefaultMinimumDigits);
+            try
+            {
+                previewBlock.Text = "Example: " + new TradeNumberGenerator(prefix, digits).Format(42);
+                errorBlock.Text = "";
+                okButton.IsEnabled = true;
+            }
+            catch (Exception exception)
+            {
+                previewBlock.Text = "";
+                errorBlock.Text = exception.Message;
+                okButton.IsEnabled = false;
+            }
+        }
+
+        UpdatePreview();
+
+        var prefixPanel = new StackPanel { Spacing = 10 };
+        prefixPanel.Children.Add(new TextBlock { Text = "Trade Prefix", Foreground = Avalonia.Media.Brushes.LightGray });
+        prefixPanel.Children.Add(prefixBox);
+        prefixPanel.Children.Add(new TextBlock { Text = "Minimum Number of Digits", Foreground = Avalonia.Media.Brushes.LightGray });
+        prefixPanel.Children.Add(digitsBox);
+        prefixPanel.Children.Add(previewBlock);
+        prefixPanel.Children.Add(errorBlock);
+        var accountCurrencyComboBox = new ComboBox
+        {
+            ItemsSource = new[] { "EUR", "USD", "CHF", "GBP", "PLN", "JPY", "CAD", "AUD", "NZD" },
+            SelectedItem = Document.Settings.AccountCurrency,
+            MinWidth = 160
+        };
+        var recoveryDebtCheckBox = new CheckBox { Content = "Enable Recovery Debt", IsChecked = Document.Settings.RecoveryDebtEnabled };
+        var resetDebtPending = false;
+        var resetDebtButton = new Button { Content = "Reset Debt" };
+        var resetDebtStatus = new TextBlock { IsVisible = false, Text = "Reset pending. Save settings to apply.", TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        resetDebtButton.Click += (_, _) =>
+        {
+            resetDebtPending = true;
+            resetDebtStatus.IsVisible = true;
+        };
+        var recoveryDebtPanel = new Avalonia.Controls.Border
+        {
+            BorderBrush = Avalonia.Media.Brush.Parse("#3C3C3C"),
+            BorderThickness = new Avalonia.Thickness(1),
+            CornerRadius = new Avalonia.CornerRadius(6),
+            Padding = new Avalonia.Thickness(16),
+            Margin = new Avalonia.Thickness(0, 16, 0, 0),
+            Child = new StackPanel
+            {
+                Spacing = 12,
+                Children =
+                {
+                    new TextBlock { Text = "Recovery Debt", FontSize = 18, FontWeight = Avalonia.Media.FontWeight.SemiBold },
+                    recoveryDebtCheckBox,
+                    new TextBlock
+                    {
+                        Text = "When disabled, calculations are paused and recovery information is hidden. Exits recorded while disabled will remain excluded after re-enabling.",
+                        TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                        Foreground = Avalonia.Media.Brushes.LightGray
+                    },
+                    resetDebtButton,
+                    resetDebtStatus
+                }
+            }
+        };
+        var accountPanel = new StackPanel
+        {
+            Spacing = 10,
+            Children =
+            {
+                new TextBlock { Text = "Account Currency", Foreground = Avalonia.Media.Brushes.LightGray },
+                accountCurrencyComboBox,
+                recoveryDebtPanel
+            }
+        };
+        var symbolPanel = CreateSymbolSettings(pairSettings);
+        var templatePanel = new StackPanel
+        {
+            Spacing = 0,
+            Children =
+            {
+                CreateDescriptionTemplatesPanel("Buy-In", Document.Settings.BuyInDescriptionTemplates, buyInTemplateBoxes),
+                CreateDescriptionTemplatesPanel("While", Document.Settings.WhileDescriptionTemplates, whileTemplateBoxes),
+                CreateDescriptionTemplatesPanel("Exit", Document.Settings.ExitDescriptionTemplates, exitTemplateBoxes)
+            }
+        };
+        var templateScroll = new ScrollViewer
+        {
+            Content = templatePanel,
+            MaxHeight = 560
+        };
+        var autosaveCheckBox = new CheckBox
+        {
+            Content = "Enable Autosave",
+            IsChecked = Document.Settings.AutosaveEnabled
+        };
+        var autosaveIntervalBox = new NumericUpDown
+        {
+            Minimum = 1,
+            Maximum = 60,
+            Increment = 1,
+            Value = Document.Settings.AutosaveIntervalMinutes
+        };
+        Avalonia.Controls.Control filesPanel = CreateFilesPanel(dialog, autosaveCheckBox, autosaveIntervalBox);
+
+        // Settings edits a deep copy while dialog is open.
+        var mt5Draft = JsonSerializer.Deserialize<Mt5ConnectorSettings>(
+            JsonSerializer.Serialize(Document.Settings.Mt5Connector))!;
+        var mt5Panel = CreateMt5SettingsPanel(dialog, mt5Draft, pairSettings);
+        filesPanel = new ScrollViewer
+        {
+            Content = new StackPanel
+            {
+                Spacing = 18,
+                Margin = new Avalonia.Thickness(0, 0, 12, 12),
+                Children = { filesPanel, mt5Panel }
+            }
+        };
+
+        var filesButton = new Button
+        {
+            Content = "Files",
+            HorizontalAlignment = HorizontalAlignment.Stretch
+        };
+        var accountPage = SettingsPage("Account", "Currency and recovery settings for this journal.", SettingsCard("Account preferences", "Changes apply to the current journal.", accountPanel));
+        var namingPage = SettingsPage("Naming", "Choose how your trades are numbered.", SettingsCard("Trade numbering", "A consistent prefix keeps your journal easy to scan.", prefixPanel));
+        var symbolsPage = SettingsPage("Symbols", "Choose the pairs available when creating a trade.", symbolPanel);
+        var templatesPage = SettingsPage("Description templates", "Reusable notes for each stage of a trade.", templateScroll);
+        var filesPage = SettingsPage("Files", "Save your journal and connect your MT5 exports.", filesPanel);
+        var contentHost = new ContentControl
+        {
+            Content = accountPage,
+            MinWidth = 620,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Stretch
+        };
+        var accountButton = new Button { Content = "Account", HorizontalAlignment = HorizontalAlignment.Stretch };
+        accountButton.Classes.Add("secondary");
+        var namingButton = new Button { Content = "Naming", HorizontalAlignment = HorizontalAlignment.Stretch };
+        var tradeButton = new Button { Content = "Symbols", HorizontalAlignment = HorizontalAlignment.Stretch };
+        var templatesButton = new Button { Content = "Description Templates", HorizontalAlignment = HorizontalAlignment.Stretch };
+        namingButton.Click += (_, _) => ShowSettingsPage(namingPage);
+        tradeButton.Click += (_, _) => ShowSettingsPage(symbolsPage);
+        accountButton.Click += (_, _) => ShowSettingsPage(accountPage);
+        templatesButton.Click += (_, _) => ShowSettingsPage(templatesPage);
+        filesButton.Click += (_, _) => ShowSettingsPage(filesPage);
+        okButton.Click += (_, _) =>
+        {
+            result = new SettingsDialogResult(
+                prefixBox.Text ?? "",
+                (int)(digitsBox.Value ?? TradeNumberGenerator.DefaultMinimumDigits),
+                getTemplates(buyInTemplateBoxes),
+                getTemplates(whileTemplateBoxes),
+                getTemplates(exitTemplateBoxes),
+                getPairSettings(),
+                autosaveCheckBox.IsChecked == true,
+                Math.Clamp((int)(autosaveIntervalBox.Value ?? 5), 1, 60),
+                accountCurrencyComboBox.SelectedItem as string ?? "EUR",
+                recoveryDebtCheckBox.IsChecked == true,
+                resetDebtPending);
+            dialog.Close();
+        };
+        var navigation = new StackPanel
+        {
+            Spacing = 8,
+            Margin = new Avalonia.Thickness(0, 0, 16, 0),
+            Children =
+            {
+                new TextBlock
+                {
+                    Text = "JOURNAL SETTINGS",
+                    FontSize = 11,
+                    Foreground = Avalonia.Media.Brush.Parse("#909090"),
+                    Margin = new Avalonia.Thickness(14, 8, 0, 18)
+                },
+                accountButton,
+                namingButton,
+                tradeButton,
+                templatesButton,
+                filesButton
+            }
+        };
+        foreach (var navButton in new[] { accountButton, namingButton, tradeButton, templatesButton, filesButton })
+        {
+            navButton.Classes.Add("settings-nav");
+        }
+        var footer = new StackPanel
+        {
+            Orientation = Avalonia.Layout.Orientation.Horizontal,
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+            Margin = new Avalonia.Thickness(0, 16, 0, 0),
+            Spacing = 8,
+            Children = { cancelButton, okButton }
+        };
+        Grid.SetColumn(contentHost, 1);
+        Grid.SetColumn(footer, 1);
+        Grid.SetRow(footer, 1);
+        dialog.Content = new Grid
+        {
+            Margin = new Avalonia.Thickness(24),
+            ColumnDefinitions = new ColumnDefinitions("220,*"),
+            RowDefinitions = new RowDefinitions("*,Auto"),
+            Children = { navigation, contentHost, footer }
+        };
+        await dialog.ShowDialog(owner);
+        return result;
+    }
+
+    private static Avalonia.Controls.Window CreateDialogShell(string title, double width) => new()
+    {
+        Title = title,
+        Width = width,
+        SizeToContent = SizeToContent.Height,
+        WindowStartupLocation = WindowStartupLocation.CenterOwner,
+        CanResize = false
+    };
+
+    private Avalonia.Controls.Control CreateEntryAttachmentsPanel(
+        Avalonia.Controls.Window dialog,
+        ObservableCollection<JournalAttachment> attachments,
+        Action<bool> setBusy)
+    {
+        var heading = new TextBlock { FontSize = 17, FontWeight = Avalonia.Media.FontWeight.SemiBold };
+        var addButton = new Button { Content = "Add Attachment", HorizontalAlignment = HorizontalAlignment.Stretch };
+        var pasteButton = new Button { Content = "Paste Clipboard", HorizontalAlignment = HorizontalAlignment.Stretch };
+        Avalonia.Controls.ToolTip.SetTip(pasteButton, "Paste an image from the clipboard");
+        var buttons = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,*"),
+            ColumnSpacing = 8,
+            Children = { addButton, pasteButton }
+        };
+        Grid.SetColumn(pasteButton, 1);
+        var rows = new StackPanel { Spacing = 12 };
+        var status = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 12 };
+        var content = new Grid
+        {
+            RowDefinitions = new RowDefinitions("Auto,Auto,*,Auto"),
+            RowSpacing = 12,
+            Children = { heading, buttons }
+        };
+        Grid.SetRow(buttons, 1);
+        var rowsScroll = new ScrollViewer { Content = rows };
+        Grid.SetRow(rowsScroll, 2);
+        content.Children.Add(rowsScroll);
+        Grid.SetRow(status, 3);
+        content.Children.Add(status);
+        var panel = new Avalonia.Controls.Border
+        {
+            Name = "EntryAttachmentsPanel",
+            Background = Avalonia.Media.Brush.Parse("#252526"),
+            BorderBrush = Avalonia.Media.Brush.Parse("#444444"),
+            BorderThickness = new Avalonia.Thickness(1),
+            CornerRadius = new Avalonia.CornerRadius(6),
+            Padding = new Avalonia.Thickness(14),
+            Child = content
+        };
+
+        bool busy = false;
+
+        void Update()
+        {
+            heading.Text = $"Attachments ({attachments.Count})";
+            addButton.IsEnabled = !busy;
+            pasteButton.IsEnabled = !busy;
+            rows.Children.Clear();
+            foreach (var attachment in attachments)
+            {
+                var id = attachment.Id;
+                var thumbImage = new Avalonia.Controls.Image { Width = 52, Height = 52, Stretch = Avalonia.Media.Stretch.UniformToFill };
+                try
+                {
+                    using var s = File.OpenRead(attachmentService.WorkspacePath(id));
+                    thumbImage.Source = new Avalonia.Media.Imaging.Bitmap(s);
+                }
+                catch (FileNotFoundException) { }
+                catch (IOException ex)
+                {
+                    status.Text = $"Attachment preview failed: {ex.Message}";
+                }
+                catch (UnauthorizedAccessException ex)
+                {
+                    status.Text = $"Attachment preview failed: {ex.Message}";
+                }
+                catch (ArgumentException ex)
+                {
+                    status.Text = $"Attachment preview failed: {ex.Message}";
+                }
+                var thumbHost = new Avalonia.Controls.Border
+                {
+                    Width = 52,
+                    Height = 52,
+                    CornerRadius = new Avalonia.CornerRadius(7),
+                    ClipToBounds = true,
+                    Child = thumbImage,
+                    [Grid.ColumnProperty] = 0,
+                    VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
+                };
+                var meta = new TextBlock
+                {
+                    Text = $"{Path.GetFileName(attachment.Path)} · {attachment.ContentType} · {attachment.Size / 1024.0 / 1024:0.0} MB",
+                    VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                    TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                    [Grid.ColumnProperty] = 1
+                };
+                var sep = new Avalonia.Controls.Border
+                {
+                    Height = 1,
+                    Background = Avalonia.Media.Brush.Parse("#444444"),
+                    VerticalAlignment = VerticalAlignment.Bottom,
+                    HorizontalAlignment = HorizontalAlignment.Stretch,
+                    [Grid.ColumnProperty] = 0,
+                    [Grid.ColumnSpanProperty] = 3
+                };
+                var open = new Button { Content = "Open", IsEnabled = !busy, [Grid.ColumnProperty] = 2 };
+                open.Click += (_, _) =>
+                {
+                    try
+                    {
+                        Process.Start(new ProcessStartInfo(attachmentService.WorkspacePath(id)) { UseShellExecute = true });
+                    }
+                    catch (Exception exception)
+                    {
+                        status.Text = $"Opening attachment failed: {exception.Message}";
+                    }
+                };
+                var remove = new Button { Content = "Remove", IsEnabled = !busy, [Grid.ColumnProperty] = 3 };
+                remove.Click += (_, _) =>
+                {
+                    if (attachments.FirstOrDefault(candidate => candidate.Id == id) is { } current)
+                    {
+                        attachments.Remove(current);
+                        _ = attachmentService.RemoveAsync(current);
+                    }
+                    Update();
+                };
+                var rowGrid = new Grid
+                {
+                    ColumnDefinitions = new ColumnDefinitions("56,*,Auto,Auto"),
+                    Children = { thumbHost, meta, open, remove, sep }
+                };
+                rows.Children.Add(new Avalonia.Controls.Border
+                {
+                    Child = rowGrid
+                });
+            }
+            if ((status.Text?.Length ?? 0) == 0)
+            {
+                status.Text = "Attach images or files to this trade entry.";
+            }
+        }
+
+        async System.Threading.Tasks.Task ImportFiles(Avalonia.Controls.Window window)
+        {
+            if (busy) return;
+            var picker = window.StorageProvider;
+            var result = await picker.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            {
+                AllowMultiple = true,
+                Title = "Select Attachments",
+                FileTypeFilter = new[]
+                {
+                    new Avalonia.Platform.Storage.FilePickerFileType("Images and Charts")
+                    {
+                        Patterns = new[] { "*.png", "*.jpg", "*.jpeg", "*.gif", "*.bmp", "*.webp", "*.svg", "*.heic", "*.svg" }
+                    }
+                }
+            });
+            var paths = result
+                .Where(f => f.TryGetLocalPath() is not null)
+                .Select(f => f.TryGetLocalPath()!)
+                .ToList();
+            if (paths.Count == 0) return;
+            busy = true;
+            setBusy(true);
+            Update();
+            try
+            {
+                status.Text = "Importing attachment…";
+                var created = await attachmentService.ImportAsync(paths, CancellationToken.None);
+                foreach (var item in created)
+                {
+                    attachments.Add(item);
+                }
+            }
+            catch (Exception exception)
+            {
+                status.Text = $"Import failed: {exception.Message}";
+            }
+            finally
+            {
+                busy = false;
+                setBusy(false);
+                Update();
+            }
+        }
+
+        async System.Threading.Tasks.Task PasteClipboardImage(Avalonia.Controls.Window window)
+        {
+            if (busy) return;
+            var top = TopLevel.GetTopLevel(window);
+            var clipboard = window.Clipboard ?? top?.Clipboard;
+            if (clipboard is null)
+            {
+                status.Text = "No clipboard access is available.";
+                return;
+            }
+            string[] formats;
+            try
+            {
+                formats = await clipboard.GetFormatsAsync();
+            }
+            catch (InvalidOperationException)
+            {
+                status.Text = "No clipboard content could be read.";
+                return;
+            }
+            catch (PlatformNotSupportedException)
+            {
+                status.Text = "Clipboard images are not supported on this system.";
+                return;
+            }
+            if (formats.Length == 0) { status.Text = "There is no clipboard content available."; return; }
+            var preferred = new IEnumerable<string>[]
+            {
+                formats.Where(f => string.Equals(f, Avalonia.Input.DataFormats.FileNames, StringComparison.Ordinal)),
+                formats.Where(f => string.Equals(f, "image/*", StringComparison.OrdinalIgnoreCase)),
+                formats.Where(f => string.Equals(f, "image/png", StringComparison.OrdinalIgnoreCase)),
+                formats.Where(f => string.Equals(f, "image/jpeg", StringComparison.OrdinalIgnoreCase)),
+                formats.Where(f => string.Equals(f, "image/bmp", StringComparison.OrdinalIgnoreCase)),
+                formats.Where(f => string.Equals(f, "image/tiff", StringComparison.OrdinalIgnoreCase)),
+                formats.Where(f => string.Equals(f, "image/gif", StringComparison.OrdinalIgnoreCase)),
+                formats.Where(f => string.Equals(f, "image/heic", StringComparison.OrdinalIgnoreCase)),
+                formats.Where(f => string.Equals(f, "image/vnd.microsoft.icon", StringComparison.OrdinalIgnoreCase)),
+                formats.Where(f => string.Equals(f, "image/x-icon", StringComparison.OrdinalIgnoreCase)),
+                formats.Where(f => string.Equals(f, "image/svg", StringComparison.OrdinalIgnoreCase))
+            };
+            string? format = preferred.SelectMany(group => group).FirstOrDefault();
+            if (format is null) { status.Text = "The clipboard does not contain an image or file path."; return; }
+            busy = true; setBusy(true); Update();
+            try
+            {
+                ClipboardData data;
+                try
+                {
+                    data = String.Equals(format, Avalonia.Input.DataFormats.FileNames, StringComparison.Ordinal)
+                        ? ClipboardData.FromPaths(await clipboard.TryGetFilesAsync() is { } f
+                            ? f.Where(fi => fi.TryGetLocalPath() is not null).Select(fi => fi.TryGetLocalPath()!)
+                            : Enumerable.Empty<string>())
+                        : ClipboardData.FromImage(format, await clipboard.TryGetBitmapAsync(format));
+                }
+                catch (InvalidOperationException exception)
+                {
+                    status.Text = $"Could not read the clipboard content: {exception.Message}";
+                    return;
+                }
+                catch (PlatformNotSupportedException exception)
+                {
+                    status.Text = $"Could not read this clipboard format: {exception.Message}";
+                    return;
+                }
+                var created = await attachmentService.ImportClipboardAsync(clipboard, data, CancellationToken.None);
+                if (created is { } attachment) attachments.Add(attachment);
+                else status.Text = "No supported image or file was found in the clipboard.";
+            }
+            catch (MissingMethodException) { status.Text = "Clipboard images are not supported on this system."; }
+            catch (InvalidOperationException ex) { status.Text = $"No clipboard content could be read: {ex.Message}"; }
+            catch (PlatformNotSupportedException ex) { status.Text = $"Clipboard image format is not supported: {ex.Message}"; }
+            catch (IOException ex) { status.Text = $"Paste failed: {ex.Message}"; }
+            catch (UnauthorizedAccessException ex) { status.Text = $"Paste failed: {ex.Message}"; }
+            catch (NotSupportedException ex) { status.Text = $"Paste failed: {ex.Message}"; }
+            catch (ArgumentException ex) { status.Text = $"Paste failed: {ex.Message}"; }
+            catch (IndexOutOfRangeException ex) { status.Text = $"Paste failed: {ex.Message}"; }
+            finally { busy = false; setBusy(false); Update(); }
+        }
+
+        pasteButton.Click += (_, _) => _ = PasteClipboardImage(dialog);
+        addButton.Click += (_, _) => _ = ImportFiles(dialog);
+
+        Avalonia.Input.DragDrop.SetAllowDrop(panel, true);
+        panel.AddHandler(
+            Avalonia.Input.DragDrop.DragOverEvent,
+            (_, args) => args.DragEffects = Avalonia.Input.DragDropEffects.Copy,
+            Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: false);
+        panel.AddHandler(
+            Avalonia.Input.DragDrop.DropEvent,
+            (_, args) =>
+            {
+                var paths = args.Data.GetFileNames()?.ToList() ?? new List<string>();
+                if (paths.Count == 0) return;
+                busy = true; setBusy(true); Update();
+                _ = attachmentService.ImportAsync(paths, CancellationToken.None)
+                    .ContinueWith(t => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                    {
+                        if (t.IsCompletedSuccessfully)
+                            foreach (var item in t.Result) attachments.Add(item);
+                        else status.Text = "Import failed.";
+                        busy = false; setBusy(false); Update();
+                    }));
+            },
+            Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: false);
+        dialog.Closing += (_, args) =>
+        {
+            if (busy)
+            {
+                args.Cancel = true;
+                status.Text = "Wait for attachment work to complete before closing.";
+            }
+        };
+
+        Update();
+        return panel;
+    }
+
+    public DateTime? LastSavedAt { get; private set; }
+    public bool IsImportingAttachments { get; private set; }
+
+    private void UpdateFileStatus()
+        => FileStatusText = (_fileError ?? ((HasUnsavedChanges ? "Unsaved changes" : "All changes saved") + " · Last saved: " + (LastSavedAt?.ToString("yyyy-MM-dd HH:mm:ss") ?? "Not yet")));
+
+
+    private void ConfigureAutosave()
+    {
+        ConfigureMt5();
+        Document.Settings.AutosaveIntervalMinutes = Math.Clamp(Document.Settings.AutosaveIntervalMinutes, 1, 60);
+        if (_autosaveTimer is null)
+        {
+            _autosaveTimer = new DispatcherTimer();
+            _autosaveTimer.Tick += async (_, _) => { if (HasUnsavedChanges && !IsImportingAttachments) await SavePackageAsync(); };
+        }
+        var interval = TimeSpan.FromMinutes(Document.Settings.AutosaveIntervalMinutes);
+        if (_autosaveTimer.Interval != interval)
+            _autosaveTimer.Interval = interval;
+        if (HasJournal && Document.Settings.AutosaveEnabled)
+            _autosaveTimer.Start();
+        else
+            _autosaveTimer.Stop();
+    }
+
+    [RelayCommand]
+    private async Task SaveNowAsync() => await SavePackageAsync();
+
+    public async Task<bool> SavePackageAsync()
+    {
+        if (_saveTask is not null) return await _saveTask;
+        if (!HasJournal) return true;
+        _saveTask = SavePackageCoreAsync();
+        try { return await _saveTask; }
+        finally { _saveTask = null; }
+    }
+
+    private async Task<bool> SavePackageCoreAsync()
+    {
+        var revision = _revision;
+        try
+        {
+            FileStatusText = "Saving journal and attachments...";
+            await _fileService.CheckpointAsync(Document);
+            await _fileService.SaveAsync(JournalPath, Document);
+            if (_revision == revision) HasUnsavedChanges = false;
+            LastSavedAt = DateTime.Now;
+            _fileError = null;
+            return true;
+        }
+        catch (Exception exception)
+        {
+            HasUnsavedChanges = true;
+            _fileError = "Save failed: " + exception.Message;
+            return false;
+        }
+        finally { UpdateFileStatus(); }
+    }
+
+    private async Task<bool> PrepareToSwitchAsync()
+    {
+        if (IsImportingAttachments)
+        {
+            StatusMessage = "Please wait for the attachment import to finish.";
+            return false;
+        }
+        if (_saveTask is not null && !await _saveTask) return false;
+        return !HasJournal || !HasUnsavedChanges || await SavePackageAsync();
+    }
+}
