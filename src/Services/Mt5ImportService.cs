@@ -35,7 +35,7 @@ public static class Mt5ImportService
         return !trade.Entries.Any(e => e.Kind == TradeEntryKind.Exit) &&
             string.Equals(symbol, export.Symbol, StringComparison.OrdinalIgnoreCase) &&
             trade.Direction == export.Direction &&
-            trade.Entries.Any(e => e.Kind == TradeEntryKind.Entry &&
+            trade.Entries.Any(e => e.Kind == TradeEntryKind.BuyIn &&
                 Math.Abs((e.Timestamp - export.EntryTime.AddMinutes(settings.TimeCorrectionMinutes)).TotalMinutes)
                     <= settings.MatchToleranceMinutes);
     }

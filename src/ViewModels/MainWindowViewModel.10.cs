@@ -23,18 +23,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task<EntryDialogResult?> ShowEntryDialogAsync(
         string title,
-        DateTime? initialTimestamp,
-        bool requireSymbol,
-        string? initialSymbol,
-        TradeDirection initialDirection,
-        string? initialDescription,
-        decimal? initialAccountBalance,
         TradeEntryKind kind,
-        TradeEntry? ignoredEntry,
-        bool initialRecoverDrawdown = false,
-        Trade? targetTrade = null,
+        bool showDirection = false,
+        DateTime? initialTimestamp = null,
+        string? initialDescription = null,
+        decimal? initialAccountBalance = null,
+        bool initialRecoveryDrawdown = false,
+        TradeEntry? initialEntry = null,
+        Trade? trade = null,
         Mt5Import? mt5Import = null)
     {
+        var (requireSymbol, ignoredEntry, initialRecoverDrawdown, targetTrade) = (showDirection, initialEntry, initialRecoveryDrawdown, trade);
+        var selectedImport = mt5Import;
         var window = GetMainWindow();
         if (window is null)
         {
@@ -146,10 +146,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
             void ShowImport(Mt5Import import)
             {
-                symbolBox.Text = import.Trade.Symbol;
+                selectedImport = import;
+                symbolBox.Text = import.Data.Symbol;
                 foreach (var item in symbolItems)
                 {
-                    if (string.Equals(item, import.Trade.Symbol, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(item, import.Data.Symbol, StringComparison.OrdinalIgnoreCase))
                     {
                         symbolComboBox.SelectedItem = item;
                         break;
@@ -157,12 +158,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 }
 
                 symbolComboBox.SelectedIndex = symbolComboBox.SelectedItem is null ? 0 : symbolComboBox.SelectedIndex;
-                directionComboBox.SelectedIndex = import.Trade.Direction == TradeDirection.Short ? 1 : 0;
-                descriptionBox.Text = import.Trade.Description;
-                var snapshot = import.Snapshot;
-                accountBalanceBox.Text = (snapshot.PreviousBalance + snapshot.Profit)
+                directionComboBox.SelectedIndex = import.Data.Direction == nameof(TradeDirection.Short) ? 1 : 0;
+                timestampBox.Text = import.Data.ExitTime.AddMinutes(Document.Settings.Mt5Connector.TimeCorrectionMinutes).ToString("yyyy-MM-dd HH:mm:ss");
+                accountBalanceBox.Text = import.Data.AccountBalance
                     .ToString(CultureInfo.InvariantCulture);
-                importInfo.Text = $"Imported ticket #{import.Trade.Ticket}: {import.Trade.Symbol}, profit {import.Trade.Profit}, commission {import.Trade.Commission}, swap {import.Trade.Swap}.";
+                importInfo.Text = $"Imported position #{import.Data.PositionId}: {import.Data.Symbol} {import.Data.Direction}, closed {import.Data.ExitTime:yyyy-MM-dd HH:mm}, account balance {import.Data.AccountBalance} {import.Data.Currency}.";
             }
 
             importButton.Click += async (_, _) =>
@@ -176,7 +176,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 var files = await picker.OpenFilePickerAsync(new FilePickerOpenOptions
                 {
                     Title = "Select MT5 trade export",
-                    FileTypeFilter = [new FilePickerFileType("HTML files") { Patterns = ["*.html"] }]
+                    FileTypeFilter = [new FilePickerFileType("MT5 exports") { Patterns = ["*.mt5.json"] }]
                 });
                 if (files.Count == 0 || files[0].TryGetLocalPath() is not { } selectedImportPath)
                 {
@@ -185,26 +185,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
                 try
                 {
-                    var import = await Document.ReadMt5ImportAsync(selectedImportPath);
-                    var matches = Document.FindMt5ImportMatches(import);
-                    var selectedMatch = matches.FirstOrDefault(match => ReferenceEquals(match.TargetTrade, targetTrade));
-                    if (selectedMatch is not null && Trade is not null)
+                    var import = Mt5ImportService.Read(selectedImportPath);
+                    if (Document.ProcessedMt5Exports.Contains(import.Data.Key))
                     {
-                        Document.ApplyMt5Import(selectedMatch, import);
-                        await Trade.SaveAsync();
-                        if (Selected?.Trade is { } selectedTrade)
-                        {
-                            SelectedProfitFactorRatio = CalculateProfitFactor(selectedTrade.Exits);
-                        }
-
-                        dialog.Close();
-                        return;
-                    }
-
-                    var conflictingMatch = matches.FirstOrDefault(match => !ReferenceEquals(match.TargetTrade, targetTrade));
-                    if (conflictingMatch is not null)
-                    {
-                        errorBlock.Text = $"This export is already imported into ticket #{conflictingMatch.Trade.Ticket}: {conflictingMatch.Trade.Symbol}, {ToShortDate(conflictingMatch.TargetTrade.Exits[conflictingMatch.TargetTrade.ExitGroupStartIndex])}.";
+                        errorBlock.Text = $"This export is already imported: position #{import.Data.PositionId}, {import.Data.Symbol}.";
                         return;
                     }
                     ShowImport(import);
@@ -223,13 +207,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     return;
                 }
 
-                var ignoredFiles = Document.GetIgnoredMt5ExportFiles().ToHashSet(StringComparer.OrdinalIgnoreCase);
-                ignoredFiles.UnionWith(mt5Import.Trade.ExportFiles);
-                Document.SetIgnoredMt5ExportFiles(ignoredFiles);
-                if (Trade is not null)
-                {
-                    await Trade.SaveAsync();
-                }
+                await DismissMt5Async(mt5Import);
                 dialog.Close();
             };
             form.Children.Add(importButton);
@@ -278,7 +256,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             accountBalanceBox.PropertyChanged += (_, eventArgs) =>
             {
                 if (string.Equals(eventArgs.Property.Name, nameof(accountBalanceBox.Text), StringComparison.Ordinal)
-                    && TryParseAmount(accountBalanceBox.Text, out _))
+                    && TryParseAmount(accountBalanceBox.Text, out var _))
                 {
                     accountBalanceErrorBlock.Text = null;
                     accountBalanceBox.BorderBrush = null;
@@ -344,7 +322,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
 
             errorBlock.Text = null;
-            var entryResult = new EntryDialogResult(parsedTimestamp, symbolText, directionText, descriptionBox.Text ?? string.Empty, requireSymbol, parsedAccountBalance, attachments.ToList(), kind == TradeEntryKind.Exit && recoveryAvailable && recoverDrawdownCheckBox.IsChecked == true, initialPartialRecovery);
+            var entryResult = new EntryDialogResult(parsedTimestamp, symbolText, directionText, descriptionBox.Text ?? string.Empty, parsedAccountBalance, kind == TradeEntryKind.Exit && recoveryAvailable && recoverDrawdownCheckBox.IsChecked == true, initialPartialRecovery, attachments.ToList(), selectedImport);
             if (entryResult.RecoverDrawdown)
             {
                 var recoveryChoicePanel = new Grid { RowSpacing = 8 };
@@ -436,7 +414,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     return;
                 }
 
-                entryResult.PartialRecovery = decision == RecoveryChoice.Partial;
+                entryResult = entryResult with { PartialRecovery = decision == RecoveryChoice.Partial };
             }
             result = entryResult;
             dialog.Close();

@@ -362,7 +362,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task<bool> ShowConfirmationDialogAsync(
         string title,
         string message,
-        string confirmButtonText = "Create",
+        string confirmText = "Create",
         Window? ownerOverride = null)
     {
         var owner = ownerOverride ?? GetMainWindow();
@@ -370,7 +370,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return false;
 
         var dialog = CreateDialogShell(title, 520);
-        var confirmButton = new Button { Content = confirmButtonText, IsDefault = true };
+        var confirmButton = new Button { Content = confirmText, IsDefault = true };
         var cancelButton = new Button { Content = "Cancel", IsCancel = true };
         var result = false;
 

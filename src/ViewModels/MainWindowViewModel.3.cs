@@ -96,7 +96,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             if (args.Property == TextBox.TextProperty)
             {
-                errorBlock.Text = TryParseOptionalDecimal(initialBalanceBox.Text, out _) ? string.Empty : "Enter a valid initial balance.";
+                errorBlock.Text = TryParseOptionalDecimal(initialBalanceBox.Text, out var _) ? string.Empty : "Enter a valid initial balance.";
             }
         };
 
@@ -264,7 +264,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             if (args.Property == TextBox.TextProperty)
             {
-                errorBlock.Text = TryParseOptionalDecimal(amountBox.Text, out _) ? string.Empty : "Enter a valid amount.";
+                errorBlock.Text = TryParseOptionalDecimal(amountBox.Text, out var _) ? string.Empty : "Enter a valid amount.";
             }
         };
         cancelButton.Click += (_, _) => dialog.Close();

@@ -14,7 +14,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using TradeJournal.Mt5;
 using TradeJournal.Models;
 using TradeJournal.Services;
 
@@ -114,11 +113,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var resetDebtPending = false;
         var resetDebtButton = new Button { Content = "Reset Debt" };
         var resetDebtStatus = new TextBlock { IsVisible = false, Text = "Reset pending. Save settings to apply.", TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-        resetDebtButton.Click += (_, _) =>
-        {
-            resetDebtPending = true;
-            resetDebtStatus.IsVisible = true;
-        };
         var recoveryDebtPanel = new Avalonia.Controls.Border
         {
             BorderBrush = Avalonia.Media.Brush.Parse("#3C3C3C"),
@@ -225,22 +219,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         accountButton.Click += (_, _) => ShowSettingsPage(accountPage);
         templatesButton.Click += (_, _) => ShowSettingsPage(templatesPage);
         filesButton.Click += (_, _) => ShowSettingsPage(filesPage);
-        okButton.Click += (_, _) =>
-        {
-            result = new SettingsDialogResult(
-                prefixBox.Text ?? "",
-                (int)(digitsBox.Value ?? TradeNumberGenerator.DefaultMinimumDigits),
-                getTemplates(buyInTemplateBoxes),
-                getTemplates(whileTemplateBoxes),
-                getTemplates(exitTemplateBoxes),
-                getPairSettings(),
-                autosaveCheckBox.IsChecked == true,
-                Math.Clamp((int)(autosaveIntervalBox.Value ?? 5), 1, 60),
-                accountCurrencyComboBox.SelectedItem as string ?? "EUR",
-                recoveryDebtCheckBox.IsChecked == true,
-                resetDebtPending);
-            dialog.Close();
-        };
         var navigation = new StackPanel
         {
             Spacing = 8,
@@ -283,7 +261,30 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             RowDefinitions = new RowDefinitions("*,Auto"),
             Children = { navigation, contentHost, footer }
         };
+        var closure = new bl
+        {
+            _main = this, dialog = dialog, accountButton = accountButton, namingButton = namingButton, tradeButton = tradeButton,
+            templatesButton = templatesButton, filesButton = filesButton, resetDebtButton = resetDebtButton, contentHost = contentHost,
+            accountPage = accountPage, templatesPage = templatesPage, filesPage = filesPage, prefixBox = prefixBox, digitsBox = digitsBox,
+            autosaveIntervalBox = autosaveIntervalBox, errorBlock = errorBlock, resetDebtStatus = resetDebtStatus,
+            accountCurrencyComboBox = accountCurrencyComboBox, recoveryDebtCheckBox = recoveryDebtCheckBox, autosaveCheckBox = autosaveCheckBox,
+            pairSettings = pairSettings, buyInTemplateBoxes = buyInTemplateBoxes, whileTemplateBoxes = whileTemplateBoxes,
+            exitTemplateBoxes = exitTemplateBoxes, mt5Draft = mt5Draft
+        };
+        okButton.Click += closure.Save;
+        resetDebtButton.Click += closure.ResetDebt;
+
+        void ShowSettingsPage(Avalonia.Controls.Control page)
+        {
+            var pages = new[] { accountPage, namingPage, symbolsPage, templatesPage, filesPage };
+            var navButtons = new[] { accountButton, namingButton, tradeButton, templatesButton, filesButton };
+            for (var index = 0; index < pages.Length; index++)
+                navButtons[index].Classes.Set("secondary", pages[index] == page);
+            contentHost.Content = page;
+        }
+
         await dialog.ShowDialog(owner);
+        result = closure.result;
         return result;
     }
 
@@ -337,259 +338,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             Child = content
         };
 
-        bool busy = false;
-
-        void Update()
+        var closure = new bp
         {
-            heading.Text = $"Attachments ({attachments.Count})";
-            addButton.IsEnabled = !busy;
-            pasteButton.IsEnabled = !busy;
-            rows.Children.Clear();
-            foreach (var attachment in attachments)
-            {
-                var id = attachment.Id;
-                var thumbImage = new Avalonia.Controls.Image { Width = 52, Height = 52, Stretch = Avalonia.Media.Stretch.UniformToFill };
-                try
-                {
-                    using var s = File.OpenRead(attachmentService.WorkspacePath(id));
-                    thumbImage.Source = new Avalonia.Media.Imaging.Bitmap(s);
-                }
-                catch (FileNotFoundException) { }
-                catch (IOException ex)
-                {
-                    status.Text = $"Attachment preview failed: {ex.Message}";
-                }
-                catch (UnauthorizedAccessException ex)
-                {
-                    status.Text = $"Attachment preview failed: {ex.Message}";
-                }
-                catch (ArgumentException ex)
-                {
-                    status.Text = $"Attachment preview failed: {ex.Message}";
-                }
-                var thumbHost = new Avalonia.Controls.Border
-                {
-                    Width = 52,
-                    Height = 52,
-                    CornerRadius = new Avalonia.CornerRadius(7),
-                    ClipToBounds = true,
-                    Child = thumbImage,
-                    [Grid.ColumnProperty] = 0,
-                    VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
-                };
-                var meta = new TextBlock
-                {
-                    Text = $"{Path.GetFileName(attachment.Path)} · {attachment.ContentType} · {attachment.Size / 1024.0 / 1024:0.0} MB",
-                    VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                    TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                    [Grid.ColumnProperty] = 1
-                };
-                var sep = new Avalonia.Controls.Border
-                {
-                    Height = 1,
-                    Background = Avalonia.Media.Brush.Parse("#444444"),
-                    VerticalAlignment = VerticalAlignment.Bottom,
-                    HorizontalAlignment = HorizontalAlignment.Stretch,
-                    [Grid.ColumnProperty] = 0,
-                    [Grid.ColumnSpanProperty] = 3
-                };
-                var open = new Button { Content = "Open", IsEnabled = !busy, [Grid.ColumnProperty] = 2 };
-                open.Click += (_, _) =>
-                {
-                    try
-                    {
-                        Process.Start(new ProcessStartInfo(attachmentService.WorkspacePath(id)) { UseShellExecute = true });
-                    }
-                    catch (Exception exception)
-                    {
-                        status.Text = $"Opening attachment failed: {exception.Message}";
-                    }
-                };
-                var remove = new Button { Content = "Remove", IsEnabled = !busy, [Grid.ColumnProperty] = 3 };
-                remove.Click += (_, _) =>
-                {
-                    if (attachments.FirstOrDefault(candidate => candidate.Id == id) is { } current)
-                    {
-                        attachments.Remove(current);
-                        _ = attachmentService.RemoveAsync(current);
-                    }
-                    Update();
-                };
-                var rowGrid = new Grid
-                {
-                    ColumnDefinitions = new ColumnDefinitions("56,*,Auto,Auto"),
-                    Children = { thumbHost, meta, open, remove, sep }
-                };
-                rows.Children.Add(new Avalonia.Controls.Border
-                {
-                    Child = rowGrid
-                });
-            }
-            if ((status.Text?.Length ?? 0) == 0)
-            {
-                status.Text = "Attach images or files to this trade entry.";
-            }
-        }
-
-        async System.Threading.Tasks.Task ImportFiles(Avalonia.Controls.Window window)
-        {
-            if (busy) return;
-            var picker = window.StorageProvider;
-            var result = await picker.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
-            {
-                AllowMultiple = true,
-                Title = "Select Attachments",
-                FileTypeFilter = new[]
-                {
-                    new Avalonia.Platform.Storage.FilePickerFileType("Images and Charts")
-                    {
-                        Patterns = new[] { "*.png", "*.jpg", "*.jpeg", "*.gif", "*.bmp", "*.webp", "*.svg", "*.heic", "*.svg" }
-                    }
-                }
-            });
-            var paths = result
-                .Where(f => f.TryGetLocalPath() is not null)
-                .Select(f => f.TryGetLocalPath()!)
-                .ToList();
-            if (paths.Count == 0) return;
-            busy = true;
-            setBusy(true);
-            Update();
-            try
-            {
-                status.Text = "Importing attachment…";
-                var created = await attachmentService.ImportAsync(paths, CancellationToken.None);
-                foreach (var item in created)
-                {
-                    attachments.Add(item);
-                }
-            }
-            catch (Exception exception)
-            {
-                status.Text = $"Import failed: {exception.Message}";
-            }
-            finally
-            {
-                busy = false;
-                setBusy(false);
-                Update();
-            }
-        }
-
-        async System.Threading.Tasks.Task PasteClipboardImage(Avalonia.Controls.Window window)
-        {
-            if (busy) return;
-            var top = TopLevel.GetTopLevel(window);
-            var clipboard = window.Clipboard ?? top?.Clipboard;
-            if (clipboard is null)
-            {
-                status.Text = "No clipboard access is available.";
-                return;
-            }
-            string[] formats;
-            try
-            {
-                formats = await clipboard.GetFormatsAsync();
-            }
-            catch (InvalidOperationException)
-            {
-                status.Text = "No clipboard content could be read.";
-                return;
-            }
-            catch (PlatformNotSupportedException)
-            {
-                status.Text = "Clipboard images are not supported on this system.";
-                return;
-            }
-            if (formats.Length == 0) { status.Text = "There is no clipboard content available."; return; }
-            var preferred = new IEnumerable<string>[]
-            {
-                formats.Where(f => string.Equals(f, Avalonia.Input.DataFormats.FileNames, StringComparison.Ordinal)),
-                formats.Where(f => string.Equals(f, "image/*", StringComparison.OrdinalIgnoreCase)),
-                formats.Where(f => string.Equals(f, "image/png", StringComparison.OrdinalIgnoreCase)),
-                formats.Where(f => string.Equals(f, "image/jpeg", StringComparison.OrdinalIgnoreCase)),
-                formats.Where(f => string.Equals(f, "image/bmp", StringComparison.OrdinalIgnoreCase)),
-                formats.Where(f => string.Equals(f, "image/tiff", StringComparison.OrdinalIgnoreCase)),
-                formats.Where(f => string.Equals(f, "image/gif", StringComparison.OrdinalIgnoreCase)),
-                formats.Where(f => string.Equals(f, "image/heic", StringComparison.OrdinalIgnoreCase)),
-                formats.Where(f => string.Equals(f, "image/vnd.microsoft.icon", StringComparison.OrdinalIgnoreCase)),
-                formats.Where(f => string.Equals(f, "image/x-icon", StringComparison.OrdinalIgnoreCase)),
-                formats.Where(f => string.Equals(f, "image/svg", StringComparison.OrdinalIgnoreCase))
-            };
-            string? format = preferred.SelectMany(group => group).FirstOrDefault();
-            if (format is null) { status.Text = "The clipboard does not contain an image or file path."; return; }
-            busy = true; setBusy(true); Update();
-            try
-            {
-                ClipboardData data;
-                try
-                {
-                    data = String.Equals(format, Avalonia.Input.DataFormats.FileNames, StringComparison.Ordinal)
-                        ? ClipboardData.FromPaths(await clipboard.TryGetFilesAsync() is { } f
-                            ? f.Where(fi => fi.TryGetLocalPath() is not null).Select(fi => fi.TryGetLocalPath()!)
-                            : Enumerable.Empty<string>())
-                        : ClipboardData.FromImage(format, await clipboard.TryGetBitmapAsync(format));
-                }
-                catch (InvalidOperationException exception)
-                {
-                    status.Text = $"Could not read the clipboard content: {exception.Message}";
-                    return;
-                }
-                catch (PlatformNotSupportedException exception)
-                {
-                    status.Text = $"Could not read this clipboard format: {exception.Message}";
-                    return;
-                }
-                var created = await attachmentService.ImportClipboardAsync(clipboard, data, CancellationToken.None);
-                if (created is { } attachment) attachments.Add(attachment);
-                else status.Text = "No supported image or file was found in the clipboard.";
-            }
-            catch (MissingMethodException) { status.Text = "Clipboard images are not supported on this system."; }
-            catch (InvalidOperationException ex) { status.Text = $"No clipboard content could be read: {ex.Message}"; }
-            catch (PlatformNotSupportedException ex) { status.Text = $"Clipboard image format is not supported: {ex.Message}"; }
-            catch (IOException ex) { status.Text = $"Paste failed: {ex.Message}"; }
-            catch (UnauthorizedAccessException ex) { status.Text = $"Paste failed: {ex.Message}"; }
-            catch (NotSupportedException ex) { status.Text = $"Paste failed: {ex.Message}"; }
-            catch (ArgumentException ex) { status.Text = $"Paste failed: {ex.Message}"; }
-            catch (IndexOutOfRangeException ex) { status.Text = $"Paste failed: {ex.Message}"; }
-            finally { busy = false; setBusy(false); Update(); }
-        }
-
-        pasteButton.Click += (_, _) => _ = PasteClipboardImage(dialog);
-        addButton.Click += (_, _) => _ = ImportFiles(dialog);
-
-        Avalonia.Input.DragDrop.SetAllowDrop(panel, true);
-        panel.AddHandler(
-            Avalonia.Input.DragDrop.DragOverEvent,
-            (_, args) => args.DragEffects = Avalonia.Input.DragDropEffects.Copy,
-            Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: false);
-        panel.AddHandler(
-            Avalonia.Input.DragDrop.DropEvent,
-            (_, args) =>
-            {
-                var paths = args.Data.GetFileNames()?.ToList() ?? new List<string>();
-                if (paths.Count == 0) return;
-                busy = true; setBusy(true); Update();
-                _ = attachmentService.ImportAsync(paths, CancellationToken.None)
-                    .ContinueWith(t => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                    {
-                        if (t.IsCompletedSuccessfully)
-                            foreach (var item in t.Result) attachments.Add(item);
-                        else status.Text = "Import failed.";
-                        busy = false; setBusy(false); Update();
-                    }));
-            },
-            Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: false);
-        dialog.Closing += (_, args) =>
-        {
-            if (busy)
-            {
-                args.Cancel = true;
-                status.Text = "Wait for attachment work to complete before closing.";
-            }
+            heading = heading, attachments = attachments, rows = rows, _main = this, setBusy = setBusy,
+            buttons = buttons, status = status, dialog = dialog
         };
-
-        Update();
+        addButton.Click += closure.AddFilesFromDialog;
+        pasteButton.Click += closure.PasteImage;
+        Avalonia.Input.DragDrop.SetAllowDrop(panel, true);
+        panel.AddHandler(Avalonia.Input.DragDrop.DragOverEvent, closure.DragAttachmentFiles);
+        panel.AddHandler(Avalonia.Input.DragDrop.DropEvent, closure.DropAttachmentFiles);
+        dialog.Closing += closure.PreventClosingWhileImporting;
+        closure.RefreshAttachmentRows();
         return panel;
     }
 

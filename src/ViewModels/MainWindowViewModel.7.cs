@@ -148,11 +148,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         "USD/HUF", "USD/NOK", "USD/PLN", "USD/SEK", "USD/TRY", "USD/ZAR"
     ];
 
-    private sealed partial record EntryDialogResult(
-        DateTime Timestamp, string Symbol, string Direction, string Description, decimal? AccountBalance,
-        bool RecoverDrawdown, bool PartialRecovery, IReadOnlyList<JournalAttachment> Attachments, Mt5Import? Mt5Import = null);
-
-    internal static Border TemplateListEditor(string title, IEnumerable<string> templates, List<TextBox> textBoxes)
+    internal static Border CreateDescriptionTemplatesPanel(string title, IEnumerable<string> templates, List<TextBox> textBoxes)
     {
         var rowsPanel = new StackPanel { Spacing = 6 };
         var newTemplateBox = new TextBox { PlaceholderText = "New template" };

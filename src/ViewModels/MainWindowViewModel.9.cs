@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Media.Imaging;
-using TradeJournal.Controls;
 using TradeJournal.Models;
 using TradeJournal.Services;
 

@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -115,7 +116,7 @@ namespace TradeJournal.Views
         }
 
         private static string EntryLabel(TradeEntry entry) =>
-            $"{(entry.Kind == TradeEntryKind.Buyin ? "Buy-In" : entry.Kind.ToString())} · {entry.Timestamp:yyyy-MM-dd HH:mm:ss}";
+            $"{(entry.Kind == TradeEntryKind.BuyIn ? "Buy-In" : entry.Kind.ToString())} · {entry.Timestamp:yyyy-MM-dd HH:mm:ss}";
 
         private void AddSection(TradeEntry? entry)
         {

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(directionText, 2);
         collapsedRow.Children.Add(directionText);
 
-        var quantityText = HeadlineText("Quantity", secondaryBrush, 16, false);
+        var quantityText = HeadlineText("DisplayNumber", secondaryBrush, 16, false);
         Grid.SetColumn(quantityText, 3);
         collapsedRow.Children.Add(quantityText);
 
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(titlePanel, 1);
         titlePanel.Children.Add(HeadlineText("Symbol", primaryBrush, 19, true));
         titlePanel.Children.Add(HeadlineText("Direction", accentBrush, 19, true));
-        titlePanel.Children.Add(HeadlineText("Quantity", secondaryBrush, 16, false));
+        titlePanel.Children.Add(HeadlineText("DisplayNumber", secondaryBrush, 16, false));
         header.Children.Add(titlePanel);
 
         var dateRangeText = BoundText("DateRangeText", secondaryBrush);

@@ -20,13 +20,7 @@ namespace TradeJournal.Views
 {
     public partial class MainWindow : Window
     {
-        public MainWindow()
-        {
-            // Everything declared in the window's markup exists only after this call.
-            Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-
-        private static Control BuildEntryRow()
+        private static Control BuildTradeEntryRow()
         {
             var row = new Border();
             row.Classes.Add("entry-row");
@@ -49,7 +43,7 @@ namespace TradeJournal.Views
             };
             // Binding paths resolve against the inherited data context at run time. A misspelled
             // or missing property leaves the text empty instead of raising an error.
-            dateText.Bind(TextBlock.TextProperty, new Binding("DateDisplay"));
+            dateText.Bind(TextBlock.TextProperty, new Binding("TimestampText"));
             grid.Children.Add(dateText);
 
             var symbolText = new TextBlock
@@ -57,7 +51,7 @@ namespace TradeJournal.Views
                 Foreground = new SolidColorBrush(Color.Parse("#858585"))
             };
             Grid.SetColumn(symbolText, 1);
-            symbolText.Bind(TextBlock.TextProperty, new Binding("Symbol"));
+            symbolText.Bind(TextBlock.TextProperty, new Binding("KindText"));
             grid.Children.Add(symbolText);
 
             var notesText = new TextBlock
@@ -66,7 +60,7 @@ namespace TradeJournal.Views
                 Foreground = new SolidColorBrush(Color.Parse("#CCCCCC"))
             };
             Grid.SetColumn(notesText, 2);
-            notesText.Bind(TextBlock.TextProperty, new Binding("Notes"));
+            notesText.Bind(TextBlock.TextProperty, new Binding("Description"));
             grid.Children.Add(notesText);
 
             var actions = new StackPanel
@@ -81,7 +75,7 @@ namespace TradeJournal.Views
             var attachmentsButton = new Button();
             // The label is bound, so it follows the entry's value without the row being rebuilt.
             attachmentsButton.Bind(ContentControl.ContentProperty, new Binding("AttachmentButtonText"));
-            attachmentsButton.Bind(Button.CommandProperty, new Binding("AttachmentsCommand"));
+            attachmentsButton.Bind(Button.CommandProperty, new Binding("ShowAttachmentsCommand"));
             ToolTip.SetTip(attachmentsButton, "Entry Attachments");
             actions.Children.Add(attachmentsButton);
 

@@ -85,7 +85,7 @@ public partial class MainWindow : Window
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
         };
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("KindText"));
         // The label and the amount text bind to the same AmountBrush, so both show the same
         // colour.
         label.Bind(TextBlock.ForegroundProperty, new Binding("AmountBrush"));
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
             Foreground = Brush.Parse("#858585"),
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
         };
-        dateText.Bind(TextBlock.TextProperty, new Binding("DateText"));
+        dateText.Bind(TextBlock.TextProperty, new Binding("TimestampText"));
         infoPanel.Children.Add(dateText);
 
         var amountText = new TextBlock
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
             Foreground = Brush.Parse("#CCCCCC"),
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
         };
-        balanceText.Bind(TextBlock.TextProperty, new Binding("BalanceText"));
+        balanceText.Bind(TextBlock.TextProperty, new Binding("AccountBalanceText"));
         actionPanel.Children.Add(balanceText);
 
         var deleteBtn = new Button { Content = "\uE74D" };
@@ -136,69 +136,6 @@ public partial class MainWindow : Window
         actionPanel.Children.Add(deleteBtn);
 
         return card;
-    }
-
-    private async void NewTrade_Click(object? sender, RoutedEventArgs e)
-    {
-        // The new trade starts dated today, as a long trade with outcome "Open", and its balance
-        // before is the view model's current balance.
-        var dlg = new TradeEditDialog(new Trade
-        {
-            Date = DateTime.Today,
-            Direction = TradeDirection.Long,
-            OutcomeText = "Open",
-            AccountBalanceBefore = ViewModel.CurrentBalance
-        });
-        var r = await dlg.ShowDialog<bool?>(this);
-        // A false or null result, for example when the window is closed without saving, leaves
-        // IsDirty unchanged.
-        if (r == true) ViewModel.IsDirty = true;
-    }
-
-    private async void EditTrade_Click(object? sender, RoutedEventArgs e)
-    {
-        await EditSelectedTradeAsync();
-    }
-
-    private void FilterCategory_Changed(object? sender, SelectionChangedEventArgs e)
-    {
-        // SelectedIndex is -1 when nothing is selected, so the bounds check skips that case. The
-        // check also assumes the combo box lists its items in the same order as FilterCategories.
-        // The three handlers below follow the same pattern.
-        if (FilterCategory.SelectedIndex >= 0 && FilterCategory.SelectedIndex < ViewModel.FilterCategories.Count)
-            ViewModel.SelectedCategory = ViewModel.FilterCategories[FilterCategory.SelectedIndex];
-    }
-
-    private void FilterType_Changed(object? sender, SelectionChangedEventArgs e)
-    {
-        if (FilterType.SelectedIndex >= 0 && FilterType.SelectedIndex < ViewModel.TradeTypes.Count)
-            ViewModel.SelectedType = ViewModel.TradeTypes[FilterType.SelectedIndex];
-    }
-
-    private void FilterOutcome_Changed(object? sender, SelectionChangedEventArgs e)
-    {
-        if (FilterOutcome.SelectedIndex >= 0 && FilterOutcome.SelectedIndex < ViewModel.Outcomes.Count)
-            ViewModel.SelectedOutcome = ViewModel.Outcomes[FilterOutcome.SelectedIndex];
-    }
-
-    private void BalanceRange_Changed(object? sender, SelectionChangedEventArgs e)
-    {
-        if (BalanceRange.SelectedIndex >= 0 && BalanceRange.SelectedIndex < ViewModel.BalanceRanges.Count)
-            ViewModel.SelectedBalanceRange = ViewModel.BalanceRanges[BalanceRange.SelectedIndex];
-    }
-
-    private void ClearFilters_Click(object? sender, RoutedEventArgs e)
-    {
-        // The view model is reset first. Setting each SelectedIndex to 0 afterwards raises the
-        // changed handlers above, which write the first entry of each list back into the view
-        // model.
-        ViewModel.ClearFilters();
-        FilterCategory.SelectedIndex = 0;
-        FilterType.SelectedIndex = 0;
-        FilterOutcome.SelectedIndex = 0;
-        BalanceRange.SelectedIndex = 0;
-        FilterDateFrom.SelectedDate = null;
-        FilterDateTo.SelectedDate = null;
     }
 
     private async Task<bool> ConfirmOverwriteAsync(string message)
@@ -227,45 +164,5 @@ public partial class MainWindow : Window
         // Waits until the dialog closes, whichever button or window action closed it.
         await dialog.ShowDialog(this);
         return overwrote;
-    }
-
-    private async Task AddTradeFromScreenshotAsync(string imagePath)
-    {
-        try
-        {
-            var visionService = new ClaudeVisionService();
-            // Only the parsed date is used below. If it is null, the trade falls back to today,
-            // and the balance before comes from the view model, just as for a manual new trade.
-            var parsed = await visionService.ExtractTradeFromImageAsync(imagePath);
-
-            var dialog = new TradeEditDialog(new Trade
-            {
-                Date = parsed.Date ?? DateTime.Today,
-                AccountBalanceBefore = ViewModel.CurrentBalance
-            });
-            var newDialogWindow = new Window
-            {
-                Title = "Add Trade from Screenshot",
-                Width = 820,
-                Height = 520,
-                CanResize = true,
-                WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                Content = dialog
-            };
-            // The outer window's bool? result decides whether the data is marked dirty, as in
-            // NewTrade_Click.
-            var result = await newDialogWindow.ShowDialog<bool?>(this);
-
-            if (result == true)
-            {
-                ViewModel.IsDirty = true;
-            }
-        }
-        catch (Exception ex)
-        {
-            // Any failure in parsing or in the dialog is shown through ErrorMessage, so the
-            // exception never leaves this method.
-            ViewModel.ErrorMessage = $"Failed to parse trade from screenshot: {ex.Message}";
-        }
     }
 }

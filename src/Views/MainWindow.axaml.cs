@@ -16,14 +16,16 @@ public partial class MainWindow : Window
     private bool closingConfirmed;
     private bool checkingClose;
     private Border? dropTarget;
+    private readonly Button mt5Info;
+    private readonly Flyout mt5Flyout;
 
     public MainWindow()
     {
         InitializeComponent();
-        var mt5Info = this.FindControl<Button>("Mt5InfoButton")!;
-        var mt5Flyout = new Flyout();
-        mt5Info.PointerEntered += (_, _) => mt5Flyout.ShowAt(mt5Info);
-        mt5Info.Click += (_, _) => mt5Flyout.ShowAt(mt5Info);
+        mt5Info = this.FindControl<Button>("Mt5InfoButton")!;
+        mt5Flyout = new Flyout();
+        mt5Info.PointerEntered += MapRowToTask_Pointer;
+        mt5Info.Click += MapRowToTask_Click;
         AddHandler(DragDrop.DragOverEvent, (_, e) =>
         {
             ClearDropTarget();

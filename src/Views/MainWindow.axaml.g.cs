@@ -21,7 +21,7 @@ namespace TradeJournal.Views
         private void InitializeComponent()
         {
             Icon = new WindowIcon(AssetLoader.Open(new Uri(ViewUri, "/Assets/trade-journal.ico")));
-            Bind(TitleProperty, new Binding("AppName"));
+            Bind(TitleProperty, new Binding("WindowTitle"));
             MinWidth = 860;
             MinHeight = 560;
             AddStyles();
@@ -68,7 +68,7 @@ namespace TradeJournal.Views
             icon.Setters.Add(new Setter(TemplatedControl.PaddingProperty, new Thickness(0)));
             icon.Setters.Add(new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center));
             icon.Setters.Add(new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center));
-            icon.Setters.Add(new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>(BuildIconButtonTemplate)));
+            icon.Setters.Add(new Setter(TemplatedControl.TemplateProperty, CreateContentTemplate()));
             Styles.Add(icon);
 
             Styles.Add(ColorStyle(x => x.OfType<Button>().Class("icon").Class("secondary"), 16777215, 4286940549, 16777215));
@@ -144,9 +144,9 @@ namespace TradeJournal.Views
 
             var pages = new StackPanel { Spacing = 8 };
             Grid.SetRow(pages, 0);
-            pages.Children.Add(SidebarButton("\uE787", "Calendar", "OpenCalendarPageCommand", "IsCalendarPageSelected"));
-            pages.Children.Add(SidebarButton("\uE81E", "Open Positions", "OpenOpenTradesPageCommand", "IsOpenTradesPageSelected"));
-            pages.Children.Add(SidebarButton("\uE81C", "History", "OpenHistoryPageCommand", "IsHistoryPageSelected"));
+            pages.Children.Add(SidebarButton("\uE787", "Calendar", "ShowCalendarCommand", "IsCalendarNavSelected"));
+            pages.Children.Add(SidebarButton("\uE81E", "Open Positions", "ShowOpenPositionsCommand", "IsOpenPositionsNavSelected"));
+            pages.Children.Add(SidebarButton("\uE81C", "History", "ShowHistoryCommand", "IsHistoryNavSelected"));
             grid.Children.Add(pages);
 
             var separator = new Border
@@ -160,11 +160,11 @@ namespace TradeJournal.Views
 
             var actions = new StackPanel { Spacing = 8, VerticalAlignment = VerticalAlignment.Top };
             Grid.SetRow(actions, 2);
-            actions.Children.Add(SidebarButton("\uE710", "New Trade", "OpenNewTradeCommand", null));
-            actions.Children.Add(SidebarButton("\uE8C7", "Deposit / Withdrawal", "OpenAdjustmentCommand", null));
+            actions.Children.Add(SidebarButton("\uE710", "New Trade", "AddTradeCommand", null));
+            actions.Children.Add(SidebarButton("\uE8C7", "Deposit / Withdrawal", "AddBalanceAdjustmentCommand", null));
             grid.Children.Add(actions);
 
-            var settings = SidebarButton("\uE713", "Settings", "OpenViewJournalFileCommand", null);
+            var settings = SidebarButton("\uE713", "Settings", "OpenSettingsCommand", null);
             Grid.SetRow(settings, 3);
             grid.Children.Add(settings);
 
@@ -183,7 +183,7 @@ namespace TradeJournal.Views
             button.Content = glyph;
             button.Bind(Button.CommandProperty, new Binding(commandPath));
             ToolTip.SetTip(button, tip);
-            button.Bind(InputElement.IsEnabledProperty, new Binding("HasOpenJournal"));
+            button.Bind(InputElement.IsEnabledProperty, new Binding("HasJournal"));
             return button;
         }
 
@@ -201,13 +201,13 @@ namespace TradeJournal.Views
             content.Children.Add(pages);
 
             var calendar = new CalendarView();
-            calendar.Bind(Visual.IsVisibleProperty, new Binding("IsCalendarPageVisible"));
+            calendar.Bind(Visual.IsVisibleProperty, new Binding("IsCalendarViewVisible"));
             pages.Children.Add(calendar);
 
             pages.Children.Add(BuildJournalPicker());
-            pages.Children.Add(BuildEntryList("IsOpenTradesPageVisible", "OpenTradesEmptyText", "!HasOpenTrades", "OpenTrades",
+            pages.Children.Add(BuildEntryList("IsOpenPositionsViewVisible", "EmptyOpenText", "!HasOpenTrades", "OpenTrades",
                 BuildOpenTradeCard, BuildOpenAdjustmentCard));
-            pages.Children.Add(BuildEntryList("IsHistoryPageVisible", "HistoryEmptyText", "!HasHistoryEntries", "HistoryEntries",
+            pages.Children.Add(BuildEntryList("IsHistoryViewVisible", "EmptyHistoryText", "!HasHistoryTrades", "HistoryItems",
                 BuildHistoryTradeCard, BuildHistoryAdjustmentCard));
 
             var mt5InfoButton = new Button
@@ -218,8 +218,8 @@ namespace TradeJournal.Views
             };
             nameScope.Register("Mt5InfoButton", mt5InfoButton);
             Grid.SetRow(mt5InfoButton, 0);
-            mt5InfoButton.Bind(ContentControl.ContentProperty, new Binding("Mt5ExportNotificationIcon"));
-            mt5InfoButton.Bind(Visual.IsVisibleProperty, new Binding("HasOpenJournal"));
+            mt5InfoButton.Bind(ContentControl.ContentProperty, new Binding("Mt5NotificationLabel"));
+            mt5InfoButton.Bind(Visual.IsVisibleProperty, new Binding("HasJournal"));
             ToolTip.SetTip(mt5InfoButton, "MT5 export notifications");
             content.Children.Add(mt5InfoButton);
 
@@ -241,8 +241,8 @@ namespace TradeJournal.Views
                 FontSize = 12,
                 TextWrapping = TextWrapping.Wrap
             };
-            createdAt.Bind(TextBlock.TextProperty, new Binding("JournalCreatedAtText"));
-            createdAt.Bind(Visual.IsVisibleProperty, new Binding("HasOpenJournal"));
+            createdAt.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
+            createdAt.Bind(Visual.IsVisibleProperty, new Binding("HasJournal"));
             footerPanel.Children.Add(createdAt);
 
             var lastSaved = new TextBlock
@@ -251,7 +251,7 @@ namespace TradeJournal.Views
                 FontSize = 12,
                 TextWrapping = TextWrapping.Wrap
             };
-            lastSaved.Bind(TextBlock.TextProperty, new Binding("JournalLastSavedText"));
+            lastSaved.Bind(TextBlock.TextProperty, new Binding("FileStatusText"));
             footerPanel.Children.Add(lastSaved);
 
             content.Children.Add(footer);
@@ -261,7 +261,7 @@ namespace TradeJournal.Views
         private static Grid BuildJournalPicker()
         {
             var picker = new Grid();
-            picker.Bind(Visual.IsVisibleProperty, new Binding("IsJournalPickerVisible"));
+            picker.Bind(Visual.IsVisibleProperty, new Binding("IsStartViewVisible"));
 
             var panel = new StackPanel
             {
@@ -295,9 +295,9 @@ namespace TradeJournal.Views
                 HorizontalContentAlignment = HorizontalAlignment.Center
             };
             recent.Classes.Add("primary");
-            recent.Bind(ContentControl.ContentProperty, new Binding("RecentButtonText"));
-            recent.Bind(Button.CommandProperty, new Binding("OpenRecentFileCommand"));
-            recent.Bind(Visual.IsVisibleProperty, new Binding("HasRecentFile"));
+            recent.Bind(ContentControl.ContentProperty, new Binding("RecentJournalOpenButtonText"));
+            recent.Bind(Button.CommandProperty, new Binding("OpenRecentJournalCommand"));
+            recent.Bind(Visual.IsVisibleProperty, new Binding("HasRecentJournal"));
             panel.Children.Add(recent);
 
             var open = new Button
@@ -315,7 +315,7 @@ namespace TradeJournal.Views
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = HorizontalAlignment.Center
             };
-            create.Bind(Button.CommandProperty, new Binding("CreateNewJournalCommand"));
+            create.Bind(Button.CommandProperty, new Binding("CreateJournalCommand"));
             panel.Children.Add(create);
 
             var status = new TextBlock
@@ -325,8 +325,8 @@ namespace TradeJournal.Views
                 TextWrapping = TextWrapping.Wrap,
                 TextAlignment = TextAlignment.Center
             };
-            status.Bind(TextBlock.TextProperty, new Binding("OpenJournalStatus"));
-            status.Bind(Visual.IsVisibleProperty, new Binding("HasRecentFile"));
+            status.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
+            status.Bind(Visual.IsVisibleProperty, new Binding("HasRecentJournal"));
             panel.Children.Add(status);
 
             return picker;
@@ -348,7 +348,7 @@ namespace TradeJournal.Views
                 FontSize = 13,
                 FontWeight = FontWeight.SemiBold
             };
-            bannerText.Bind(TextBlock.TextProperty, new Binding("RecoveryMessage"));
+            bannerText.Bind(TextBlock.TextProperty, new Binding("RecoveryDebtText"));
             banner.Child = bannerText;
             grid.Children.Add(banner);
 

@@ -14,11 +14,6 @@ public partial class MainWindow : Window
 {
     private static readonly IDataTemplate EntryRowTemplate = new FuncDataTemplate<object>((_, _) => BuildEntryRow());
 
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildEntryRow()
     {
         var row = new Border();
@@ -36,7 +31,7 @@ public partial class MainWindow : Window
             FontWeight = FontWeight.SemiBold,
             Foreground = new ImmutableSolidColorBrush(0xFFF3F3F3)
         };
-        heading.Bind(TextBlock.TextProperty, new Binding("DateText"));
+        heading.Bind(TextBlock.TextProperty, new Binding("TimestampText"));
         grid.Children.Add(heading);
 
         var subheading = new TextBlock
@@ -44,7 +39,7 @@ public partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFF858585)
         };
         Grid.SetColumn(subheading, 1);
-        subheading.Bind(TextBlock.TextProperty, new Binding("Symbol"));
+        subheading.Bind(TextBlock.TextProperty, new Binding("KindText"));
         grid.Children.Add(subheading);
 
         var notes = new TextBlock
@@ -53,7 +48,7 @@ public partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFFCCCCCC)
         };
         Grid.SetColumn(notes, 2);
-        notes.Bind(TextBlock.TextProperty, new Binding("Notes"));
+        notes.Bind(TextBlock.TextProperty, new Binding("Description"));
         grid.Children.Add(notes);
 
         var actions = new StackPanel
@@ -66,8 +61,8 @@ public partial class MainWindow : Window
         grid.Children.Add(actions);
 
         var attachmentsButton = new Button();
-        attachmentsButton.Bind(ContentControl.ContentProperty, new Binding("AttachmentsLabel"));
-        attachmentsButton.Bind(Button.CommandProperty, new Binding("AttachmentsCommand"));
+        attachmentsButton.Bind(ContentControl.ContentProperty, new Binding("AttachmentButtonText"));
+        attachmentsButton.Bind(Button.CommandProperty, new Binding("ShowAttachmentsCommand"));
         ToolTip.SetTip(attachmentsButton, "Entry Attachments");
         actions.Children.Add(attachmentsButton);
 
