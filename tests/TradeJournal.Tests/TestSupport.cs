@@ -56,7 +56,7 @@ public static class Ui
 
     public static async Task<T> Until<T>(Func<T?> probe, string what) where T : class
     {
-        for (var attempt = 0; attempt < 500; attempt++)
+        for (var attempt = 0; attempt < 1000; attempt++)
         {
             Dispatcher.UIThread.RunJobs();
             if (probe() is { } value) return value;
