@@ -1,7 +1,7 @@
 /*
- * Builds the main window from its markup, and builds one journal entry row in code. The row holds
+ * Builds one journal entry row of the history card in code. The row holds
  * no data of its own: every text, label and command is a binding by property name. Whatever object
- * becomes the row's data context supplies the date, symbol, notes, attachment label and the three
+ * becomes the row's data context supplies the time, kind, description, attachment label and the three
  * commands. Styles can reach the row and its buttons through the classes added here.
  */
 using System.Net.Http;

@@ -1,9 +1,6 @@
 /*
- * Code-behind for the journal's main window: it opens trade dialogs, copies filter selections from
- * the combo boxes into the view model, asks the user to confirm an overwrite, turns a screenshot
- * into a prefilled new trade, and builds balance-entry cards in code. Each dialog is awaited
- * modally against this window. The view model is the only shared state: handlers set its IsDirty
- * flag, its filter selections and its ErrorMessage, and read CurrentBalance to prefill new trades.
+ * Code-behind for the journal's main window: it reaches the window's storage provider, asks the
+ * user to confirm an overwrite, and builds balance-entry cards in code.
  */
 #pragma warning disable CS0105
 using System;
