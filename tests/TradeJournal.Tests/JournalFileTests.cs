@@ -88,6 +88,35 @@ public class JournalFileTests
         Assert.True(await second.PrepareToCloseAsync());
     }
 
+    [AvaloniaFact]
+    public async Task ClosingWhenTheSaveFailsKeepsTheWindowOpenAndOffersSaveAs()
+    {
+        var (window, vm) = Ui.Start();
+        var folder = Ui.TempFolder();
+        var command = vm.CreateJournalCommand.ExecuteAsync(null);
+        var dialog = await OpenCreateDialogAsync(window, command);
+        Ui.Box(dialog, "Save location").Text = folder;
+        Ui.Box(dialog, "0,00").Text = "10";
+        Ui.Click(Ui.Button(dialog, "Create"));
+        await command;
+        vm.ShowHistoryCommand.Execute(null);
+        var add = vm.AddBalanceAdjustmentCommand.ExecuteAsync(null);
+        var deposit = await Ui.Dialog(window, "Deposit / Withdrawal");
+        Ui.Box(deposit, "0,00").Text = "5";
+        Ui.Click(Ui.Button(deposit, "Save"));
+        await add;
+        File.AppendAllText(vm.JournalPath!, "changed elsewhere");
+
+        var close = vm.PrepareToCloseAsync();
+        var notSaved = await Ui.Dialog(window, "Journal Not Saved");
+        Assert.True(Ui.Shows(notSaved, "outside this application"));
+        Assert.NotNull(Ui.Button(notSaved, "Save As"));
+        Ui.Click(Ui.Button(notSaved, "Cancel"));
+        Assert.False(await close);
+        Assert.True(vm.HasUnsavedChanges);
+        Assert.Contains("Save failed", vm.FileStatusText);
+    }
+
     private static async Task<(JournalFileService Service, string Path, TradeJournalDocument Document)> CreatePackageAsync(string sessions)
     {
         var path = Path.Combine(Ui.TempFolder(), "p.njrnl");

@@ -33,8 +33,10 @@ public class TradeTests
     {
         var (window, vm) = await StartWithJournalAsync();
         vm.Document.Settings.TradePairs.Single(p => p.Symbol == "GBP/USD").IsFavorite = true;
+        vm.Document.Settings.BuyInDescriptionTemplates.Add("Breakout above range");
         var command = vm.AddTradeCommand.ExecuteAsync(null);
         var dialog = await Ui.Dialog(window, "New Trade");
+        Ui.All<ComboBox>(dialog).Single(c => c.PlaceholderText == "Select template").SelectedIndex = 0;
         var pairs = Ui.All<ComboBox>(dialog).First(c => c.PlaceholderText == "Select pair");
         Assert.Equal("GBP/USD", pairs.SelectedItem);
         Ui.All<ComboBox>(dialog).Single(c => c.Items.Contains("Short")).SelectedIndex = 1;
@@ -44,6 +46,7 @@ public class TradeTests
         var trade = Assert.Single(vm.OpenTrades);
         Assert.Equal("T001", trade.DisplayNumber);
         Assert.Equal("Short", trade.Direction);
+        Assert.Equal("Breakout above range", trade.Notes);
         Assert.True(vm.IsOpenPositionsViewVisible);
         await Ui.Until(() => Ui.Shows(window, "T001") && Ui.Shows(window, "GBP/USD"), "open card");
         Assert.True(await vm.PrepareToCloseAsync());
