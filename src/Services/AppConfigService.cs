@@ -8,11 +8,11 @@ namespace TradeJournal.Services;
 /// Keeps the per-user settings (the last journal) in config.json beside the sessions folder of
 /// JournalFileService. A missing or unreadable file gives a new AppConfig.
 /// </summary>
-public sealed class AppConfigService(string? path = null)
+public sealed class AppConfigService
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
-    private readonly string path = path ?? Path.Combine(
+    private readonly string path = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Velvitro", "TradeJournal", "config.json");
 

@@ -18,12 +18,12 @@ public sealed record UpdateDownloadProgress(long BytesReceived, long TotalBytes)
 /// of a latest-release JSON document), downloads the installer it describes, verifies its size and
 /// SHA-256, and launches it. Without a feed address there is no update.
 /// </summary>
-public sealed class AppUpdateService(string? feedUrl = null, HttpClient? httpClient = null)
+public sealed class AppUpdateService(string? feedUrl = null)
 {
     public const string FeedVariable = "TRADEJOURNAL_UPDATE_FEED";
 
     private readonly string? feedUrl = feedUrl ?? Environment.GetEnvironmentVariable(FeedVariable);
-    private readonly HttpClient http = httpClient ?? new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+    private readonly HttpClient http = new() { Timeout = TimeSpan.FromMinutes(10) };
 
     public async Task<LatestReleaseInfo?> GetAvailableUpdateAsync(Version currentVersion)
     {

@@ -5,7 +5,6 @@
  * deferred templates ask for the parent stack, the root object and the target property, and each
  * XamlIlHelpers method describes one view-model property that a card binds.
  */
-#nullable enable
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -21,7 +20,7 @@ internal static class XamlIlContext
     public static Context<T> CreateContext<T>(IServiceProvider? serviceProvider) => new(serviceProvider);
 
     public sealed class Context<T>(IServiceProvider? parentServices)
-        : IServiceProvider, IAvaloniaXamlIlParentStackProvider, IRootObjectProvider, IProvideValueTarget
+        : IServiceProvider, IAvaloniaXamlIlParentStackProvider, IRootObjectProvider
     {
         private readonly List<object> parents = [];
 
@@ -46,10 +45,6 @@ internal static class XamlIlContext
                         yield return parent;
             }
         }
-
-        public object TargetObject => parents.Count > 0 ? parents[^1] : IntermediateRoot!;
-
-        public object TargetProperty => ProvideTargetProperty!;
 
         public void PushParent(object parent) => parents.Add(parent);
 
