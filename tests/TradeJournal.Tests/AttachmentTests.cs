@@ -52,12 +52,12 @@ public class AttachmentTests
         var buyInSection = Ui.All<TextBlock>(attachments).Single(t => t.Text?.StartsWith("Buy-In · ") == true).FindLogicalAncestorOfType<Border>()!;
         await DropAsync(window, buyInSection, await FileAsync(window, "chart.png", "one"), await FileAsync(window, "notes.txt", "two"));
         var entry = vm.Document.Trades[0].Entries[0];
-        await Ui.Until(() => entry.Attachments.Count == 2 && Ui.Shows(attachments, "notes.txt"), "dropped files");
+        await Ui.Until(() => entry.Attachments.Count == 2 && Ui.Shows(attachments, "notes.txt") && !vm.IsImportingAttachments, "dropped files");
         Assert.Empty(vm.Document.Trades[0].Attachments);
 
         Ui.Click(Ui.All<Button>(attachments).Last(b => b.Content as string == "Remove"));
         Ui.Click(Ui.Button(await Ui.Dialog(attachments, "Remove Attachment?"), "Remove"));
-        await Ui.Until(() => entry.Attachments.Count == 1, "removal");
+        await Ui.Until(() => entry.Attachments.Count == 1 && Ui.Button(attachments, "Close").IsEffectivelyEnabled, "removal");
         Ui.Click(Ui.Button(attachments, "Close"));
         await open;
 
@@ -75,13 +75,13 @@ public class AttachmentTests
         vm.ShowOpenPositionsCommand.Execute(null);
         var number = await Ui.Until(() => Ui.All<TextBlock>(window).FirstOrDefault(t => t.Text == "T001" && t.IsEffectivelyVisible), "card");
         await DropAsync(window, number, await FileAsync(window, "plan.txt", "plan"));
-        await Ui.Until(() => vm.Document.Trades[0].Attachments.Count == 1, "trade attachment");
+        await Ui.Until(() => vm.Document.Trades[0].Attachments.Count == 1 && !vm.IsImportingAttachments, "trade attachment");
 
         vm.ShowCalendarCommand.Execute(null);
         var today = await Ui.Until(() => window.GetVisualDescendants().OfType<Border>()
             .FirstOrDefault(b => b.Classes.Contains("calendar-day") && b.DataContext is CalendarDayViewModel { IsToday: true }), "today");
         await DropAsync(window, today, await FileAsync(window, "day.txt", "day"));
-        await Ui.Until(() => vm.Document.Days.SingleOrDefault(d => d.Date == DateOnly.FromDateTime(DateTime.Today))?.Attachments.Count == 1, "day attachment");
+        await Ui.Until(() => vm.Document.Days.SingleOrDefault(d => d.Date == DateOnly.FromDateTime(DateTime.Today))?.Attachments.Count == 1 && !vm.IsImportingAttachments, "day attachment");
         Assert.Contains("1", vm.CalendarDays.Single(d => d.IsToday).AttachmentButtonText);
         Assert.True(await vm.PrepareToCloseAsync());
     }

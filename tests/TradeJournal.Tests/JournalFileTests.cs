@@ -15,18 +15,24 @@ public class JournalFileTests
         return dialog;
     }
 
+    /// <summary>Creates a journal through the start view's Create New Journal dialog.</summary>
+    private static async Task CreateJournalAsync(Window window, TradeJournal.ViewModels.MainWindowViewModel vm, string folder, string name, string balance)
+    {
+        var command = vm.CreateJournalCommand.ExecuteAsync(null);
+        var dialog = await OpenCreateDialogAsync(window, command);
+        Ui.Box(dialog, "Journal name").Text = name;
+        Ui.Box(dialog, "Save location").Text = folder;
+        Ui.Box(dialog, "0,00").Text = balance;
+        Ui.Click(Ui.Button(dialog, "Create"));
+        await command;
+    }
+
     [AvaloniaFact]
     public async Task CreateNewJournalWritesThePackageRemembersItAndShowsTheCalendar()
     {
         var (window, vm) = Ui.Start();
         var folder = Ui.TempFolder();
-        var command = vm.CreateJournalCommand.ExecuteAsync(null);
-        var dialog = await OpenCreateDialogAsync(window, command);
-        Ui.Box(dialog, "Journal name").Text = "main";
-        Ui.Box(dialog, "Save location").Text = folder;
-        Ui.Box(dialog, "0,00").Text = "1000";
-        Ui.Click(Ui.Button(dialog, "Create"));
-        await command;
+        await CreateJournalAsync(window, vm, folder, "main", "1000");
 
         var path = Path.Combine(folder, "main.njrnl");
         Assert.Equal(path, vm.JournalPath);
@@ -92,13 +98,7 @@ public class JournalFileTests
     public async Task ClosingWhenTheSaveFailsKeepsTheWindowOpenAndOffersSaveAs()
     {
         var (window, vm) = Ui.Start();
-        var folder = Ui.TempFolder();
-        var command = vm.CreateJournalCommand.ExecuteAsync(null);
-        var dialog = await OpenCreateDialogAsync(window, command);
-        Ui.Box(dialog, "Save location").Text = folder;
-        Ui.Box(dialog, "0,00").Text = "10";
-        Ui.Click(Ui.Button(dialog, "Create"));
-        await command;
+        await CreateJournalAsync(window, vm, Ui.TempFolder(), "trade-journal", "10");
         vm.ShowHistoryCommand.Execute(null);
         var add = vm.AddBalanceAdjustmentCommand.ExecuteAsync(null);
         var deposit = await Ui.Dialog(window, "Deposit / Withdrawal");

@@ -49,7 +49,7 @@ public class Mt5Tests
         Ui.All<CheckBox>(dialog).Single(c => c.Content as string == "Recover Drawdown").IsChecked = false;
         Ui.Click(Ui.Button(dialog, "Save"));
 
-        await Ui.Until(() => vm.HistoryTrades.Count == 1, "imported exit");
+        await Ui.Until(() => vm.HistoryTrades.Count == 1 && !vm.IsImportingAttachments, "imported exit");
         var exit = vm.Document.Trades[0].Entries.Single(e => e.Kind == TradeEntryKind.Exit);
         Assert.Equal(("a.mt5.json", 1050m), (Assert.Single(exit.Attachments).FileName, exit.AccountBalance!.Value));
         Assert.Contains(matching.Data.Key, vm.Document.ProcessedMt5Exports);
@@ -88,7 +88,7 @@ public class Mt5Tests
         var exitDialog = await Ui.Dialog(window, "New MT5 export");
         Ui.All<CheckBox>(exitDialog).Single(c => c.Content as string == "Recover Drawdown").IsChecked = false;
         Ui.Click(Ui.Button(exitDialog, "Save"));
-        await Ui.Until(() => vm.Document.Trades[1].Entries.Any(e => e.Kind == TradeEntryKind.Exit), "manual exit");
+        await Ui.Until(() => vm.Document.Trades[1].Entries.Any(e => e.Kind == TradeEntryKind.Exit) && !vm.IsImportingAttachments, "manual exit");
         Assert.Equal(980m, vm.Document.Trades[1].Entries.Single(e => e.Kind == TradeEntryKind.Exit).AccountBalance);
         Assert.Single(vm.OpenTrades);
         Assert.True(await vm.PrepareToCloseAsync());

@@ -13,6 +13,9 @@ using TradeJournal.ViewModels;
 using TradeJournal.Views;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TradeJournal.Tests.TestApp))]
+// The tests share the application's one lifetime and main window, which the view model finds its
+// dialogs' owner through, so they run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TradeJournal.Tests;
 
