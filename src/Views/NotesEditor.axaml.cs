@@ -104,7 +104,7 @@ public sealed class NotesEditor : TextBox
             SelectionEnd = index;
             e.Pointer.Capture(this);
             e.Handled = true;
-        }, RoutingStrategies.Bubble, false);
+        }, RoutingStrategies.Tunnel, false);
         AddHandler(PointerMovedEvent, (_, e) =>
         {
             if (selectionAnchor is not { } anchor || presenter is null ||

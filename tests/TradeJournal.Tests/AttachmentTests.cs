@@ -1,11 +1,13 @@
 using System.IO.Compression;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TradeJournal.Models;
 using TradeJournal.ViewModels;
@@ -166,5 +168,25 @@ public class AttachmentTests
         Assert.Equal(("Plan held firm", 2), (saved.Notes, saved.NoteFormatVersion));
         Assert.Contains(saved.NoteRuns, run => run.Start == 0 && run.Length == 4 && run.Style.Bold);
         Assert.True(await reopened.PrepareToCloseAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task CtrlClickOnALinkInTheNotesOpensTheAttachment()
+    {
+        var (window, vm, _) = await StartAsync();
+        var day = vm.GetOrCreateDay(DateOnly.FromDateTime(DateTime.Today));
+        await vm.AddAttachmentsAsync(null!, null, [await FileAsync(window, "green.png", "png")], day);
+        vm.ShowCalendarCommand.Execute(null);
+        var edit = vm.CalendarDays.Single(d => d.IsToday).EditNotesCommand.ExecuteAsync(null);
+        var notes = await Ui.Until(() => window.OwnedWindows.OfType<DailyNotesWindow>().FirstOrDefault(), "notes window");
+        notes.Editor.InsertAttachment(day.Attachments[0], 0);
+        Dispatcher.UIThread.RunJobs();
+        var link = notes.Editor.TranslatePoint(new Point(22, 22), notes)!.Value;
+        notes.MouseDown(link, MouseButton.Left, RawInputModifiers.Control);
+        notes.MouseUp(link, MouseButton.Left, RawInputModifiers.Control);
+        (await Ui.Dialog(notes, "green.png")).Close();
+        notes.Close();
+        await edit;
+        Assert.True(await vm.PrepareToCloseAsync());
     }
 }
