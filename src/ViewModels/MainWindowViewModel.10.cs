@@ -415,6 +415,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 }
 
                 entryResult = entryResult with { PartialRecovery = decision == RecoveryChoice.Partial };
+                if (decision == RecoveryChoice.FullReset && CalculateRecoveryStateBefore(parsedTimestamp, ignoredEntry) is ({ } balanceBefore, var debt) && parsedAccountBalance - balanceBefore < debt)
+                {
+                    if (await ShowRecoveryChoiceDialogAsync(parsedAccountBalance!.Value - balanceBefore, debt, dialog) is not { } choice) return;
+                    entryResult = entryResult with { PartialRecovery = choice == RecoveryChoice.Partial };
+                }
             }
             result = entryResult;
             dialog.Close();

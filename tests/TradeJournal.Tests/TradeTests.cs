@@ -112,6 +112,32 @@ public class TradeTests
     }
 
     [AvaloniaFact]
+    public async Task AFullResetThatDoesNotCoverTheDebtAsksFirst()
+    {
+        var loss = Ui.Trade(1, "EUR/USD", Day, (Day.AddHours(1), 950m, false, false));
+        var (window, vm) = await StartWithJournalAsync(loss, Ui.Trade(2, "EUR/USD", Day.AddHours(2)));
+        var command = vm.OpenTrades[0].AddExitCommand.ExecuteAsync(null);
+        var dialog = await SaveExitAsync(window, command, "990", recover: true);
+        async Task AnswerAsync(string answer)
+        {
+            Ui.Click(Ui.Button(await Ui.Dialog(dialog, "Recovery Mode"), "Confirm"));
+            var question = await Ui.Dialog(dialog, "Recovery Debt Not Fully Covered");
+            Assert.True(Ui.Shows(question, $"Profit of {40m:N2} EUR is less than the recovery debt of {50m:N2} EUR."));
+            Ui.Click(Ui.Button(question, answer));
+        }
+        await AnswerAsync("Cancel");
+        await Ui.Until(() => !dialog.OwnedWindows.Any() && Ui.Button(dialog, "Save").IsEffectivelyEnabled, "back to the form");
+        Assert.True(dialog.IsVisible);
+        Assert.Single(vm.Document.Trades[1].Entries);
+        Ui.Click(Ui.Button(dialog, "Save"));
+        await AnswerAsync("Partial Recovery");
+        await command;
+        Assert.Equal(10m, vm.Document.RecoveryDebt);
+        Assert.True(vm.Document.Trades[1].Entries.Single(e => e.Kind == TradeEntryKind.Exit).PartialRecovery);
+        Assert.True(await vm.PrepareToCloseAsync());
+    }
+
+    [AvaloniaFact]
     public async Task EditAndDeleteEntriesAndTradesAskFirst()
     {
         var (window, vm) = await StartWithJournalAsync(
