@@ -104,7 +104,7 @@ public sealed class NotesEditor : TextBox
             SelectionEnd = index;
             e.Pointer.Capture(this);
             e.Handled = true;
-        }, RoutingStrategies.Tunnel, false);
+        }, RoutingStrategies.Bubble, false);
         AddHandler(PointerMovedEvent, (_, e) =>
         {
             if (selectionAnchor is not { } anchor || presenter is null ||
@@ -123,6 +123,12 @@ public sealed class NotesEditor : TextBox
             e.Handled = true;
         }, RoutingStrategies.Bubble, false);
         PointerCaptureLost += (_, _) => selectionAnchor = null;
+    }
+
+    /// <summary>TextBox marks every press handled; single presses are left to the editor's own handler above.</summary>
+    protected override void OnPointerPressed(PointerPressedEventArgs e)
+    {
+        if (e.ClickCount > 1) base.OnPointerPressed(e);
     }
 
     private sealed class StyledPresenter(NotesEditor editor) : TextPresenter
