@@ -12,10 +12,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private int _selectedTabIndex;
     [ObservableProperty] private bool _hasUnsavedChanges;
 
-    /// <summary>A required amount: current culture first, then the invariant one.</summary>
+    /// <summary>A required amount: current culture without group separators first, then the invariant one, then the current one with them.</summary>
     private static bool TryParseAmount(string? text, out decimal value)
-        => decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value) ||
-           decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+        => decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value) ||
+           decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value) ||
+           decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
 
     /// <summary>The settings dialog's state, which its Save and Reset Debt handlers work on.</summary>
     private sealed partial class bl

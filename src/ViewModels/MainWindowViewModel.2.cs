@@ -298,8 +298,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (string.IsNullOrWhiteSpace(text))
             return true;
 
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out var localValue) ||
-            decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out localValue))
+        if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var localValue) ||
+            decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out localValue) ||
+            decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out localValue))
         {
             value = localValue;
             return true;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using TradeJournal.Models;
@@ -63,7 +64,10 @@ public class TradeTests
         Assert.Equal(2, vm.Document.Trades[0].Entries.Count);
 
         var exit = vm.OpenTrades[0].AddExitCommand.ExecuteAsync(null);
-        await SaveExitAsync(window, exit, "900", recover: false);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a dot typed as the decimal point is not read as a group separator
+        await SaveExitAsync(window, exit, "900.00", recover: false);
+        CultureInfo.CurrentCulture = culture;
         await exit;
 
         Assert.Empty(vm.OpenTrades);
@@ -181,8 +185,11 @@ public class TradeTests
         Ui.Box(dialog, "0,00").Text = "0";
         Ui.Click(Ui.Button(dialog, "Save"));
         await Ui.Until(() => Ui.Shows(dialog, "Enter a valid amount greater than 0."), "amount error");
-        Ui.Box(dialog, "0,00").Text = "250";
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        Ui.Box(dialog, "0,00").Text = "250.00";
         Ui.Click(Ui.Button(dialog, "Save"));
+        CultureInfo.CurrentCulture = culture;
         await command;
 
         var deposit = Assert.IsType<BalanceAdjustmentViewModel>(Assert.Single(vm.HistoryItems));
