@@ -17,7 +17,7 @@ namespace TradeJournal.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
-    private sealed partial class bl
+    private sealed partial class SettingsDialogState
     {
         internal void OpenAccountPage(object _, Avalonia.Interactivity.RoutedEventArgs __)
         {
@@ -76,7 +76,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private sealed class bn
+    private sealed class TemplateListState
     {
         public Avalonia.Controls.StackPanel rowsPanel;
 
@@ -117,7 +117,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private sealed class bp
+    private sealed class EntryAttachmentsState
     {
         public Avalonia.Controls.TextBlock heading;
 

@@ -19,7 +19,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
            decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
 
     /// <summary>The settings dialog's state, which its Save and Reset Debt handlers work on.</summary>
-    private sealed partial class bl
+    private sealed partial class SettingsDialogState
     {
         public MainWindowViewModel _main;
         public Window dialog;

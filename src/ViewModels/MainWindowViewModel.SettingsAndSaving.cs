@@ -261,7 +261,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             RowDefinitions = new RowDefinitions("*,Auto"),
             Children = { navigation, contentHost, footer }
         };
-        var closure = new bl
+        var state = new SettingsDialogState
         {
             _main = this, dialog = dialog, accountButton = accountButton, namingButton = namingButton, tradeButton = tradeButton,
             templatesButton = templatesButton, filesButton = filesButton, resetDebtButton = resetDebtButton, contentHost = contentHost,
@@ -271,8 +271,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             pairSettings = pairSettings, buyInTemplateBoxes = buyInTemplateBoxes, whileTemplateBoxes = whileTemplateBoxes,
             exitTemplateBoxes = exitTemplateBoxes, mt5Draft = mt5Draft
         };
-        okButton.Click += closure.Save;
-        resetDebtButton.Click += closure.ResetDebt;
+        okButton.Click += state.Save;
+        resetDebtButton.Click += state.ResetDebt;
 
         void ShowSettingsPage(Avalonia.Controls.Control page)
         {
@@ -284,7 +284,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         await dialog.ShowDialog(owner);
-        result = closure.result;
+        result = state.result;
         return result;
     }
 
@@ -338,18 +338,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             Child = content
         };
 
-        var closure = new bp
+        var state = new EntryAttachmentsState
         {
             heading = heading, attachments = attachments, rows = rows, _main = this, setBusy = setBusy,
             buttons = buttons, status = status, dialog = dialog
         };
-        addButton.Click += closure.AddFilesFromDialog;
-        pasteButton.Click += closure.PasteImage;
+        addButton.Click += state.AddFilesFromDialog;
+        pasteButton.Click += state.PasteImage;
         Avalonia.Input.DragDrop.SetAllowDrop(panel, true);
-        panel.AddHandler(Avalonia.Input.DragDrop.DragOverEvent, closure.DragAttachmentFiles);
-        panel.AddHandler(Avalonia.Input.DragDrop.DropEvent, closure.DropAttachmentFiles);
-        dialog.Closing += closure.PreventClosingWhileImporting;
-        closure.RefreshAttachmentRows();
+        panel.AddHandler(Avalonia.Input.DragDrop.DragOverEvent, state.DragAttachmentFiles);
+        panel.AddHandler(Avalonia.Input.DragDrop.DropEvent, state.DropAttachmentFiles);
+        dialog.Closing += state.PreventClosingWhileImporting;
+        state.RefreshAttachmentRows();
         return panel;
     }
 
