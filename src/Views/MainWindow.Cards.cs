@@ -5,10 +5,10 @@ namespace TradeJournal.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_2
+    private partial class CompiledCards
     {
-        /// <summary>The entry rows of the open-position card (Build_2's item template).</summary>
-        public static object Build_3(IServiceProvider serviceProvider) => BuildEntryRow();
+        /// <summary>The entry rows of the open-position card (BuildOpenTrade's item template).</summary>
+        public static object BuildOpenTradeEntry(IServiceProvider serviceProvider) => BuildEntryRow();
 
         public static CompiledAvaloniaXaml.XamlIlContext.Context<MainWindow> CreateContext(IServiceProvider? serviceProvider)
             => CompiledAvaloniaXaml.XamlIlContext.CreateContext<MainWindow>(serviceProvider);
@@ -16,9 +16,9 @@ public partial class MainWindow : Window
 
     // The item templates of BuildEntryList: open positions use the compiled cards, history the
     // code-built ones.
-    private static Control? BuildOpenTradeCard(TradeViewModel trade, INameScope scope) => (Control)XamlClosure_2.Build_2(null!);
+    private static Control? BuildOpenTradeCard(TradeViewModel trade, INameScope scope) => (Control)CompiledCards.BuildOpenTrade(null!);
 
-    private static Control? BuildOpenAdjustmentCard(BalanceAdjustmentViewModel adjustment, INameScope scope) => (Control)XamlClosure_2.Build_4(null!);
+    private static Control? BuildOpenAdjustmentCard(BalanceAdjustmentViewModel adjustment, INameScope scope) => (Control)CompiledCards.BuildOpenAdjustment(null!);
 
     private Control? BuildHistoryTradeCard(TradeViewModel trade, INameScope scope) => BuildTradeCard();
 

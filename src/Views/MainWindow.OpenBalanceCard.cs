@@ -20,9 +20,9 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 namespace TradeJournal.Views;
 partial class MainWindow : global::Avalonia.Controls.Window
 {
-    private partial class XamlClosure_2
+    private partial class CompiledCards
     {
-        public static object Build_4(global::System.IServiceProvider serviceProvider)
+        public static object BuildOpenAdjustment(global::System.IServiceProvider serviceProvider)
         {
             var context = CreateContext(serviceProvider);
 
@@ -71,10 +71,10 @@ partial class MainWindow : global::Avalonia.Controls.Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             leftPanel.Children.Add(primaryText);
-            BindTo(primaryText, TextBlock.TextProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.awa());
+            BindTo(primaryText, TextBlock.TextProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.AdjustmentKindText());
             // Uses the same source as the value's foreground, so the primary caption and the value
             // always share one colour.
-            BindTo(primaryText, TextBlock.ForegroundProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.awc());
+            BindTo(primaryText, TextBlock.ForegroundProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.AdjustmentAmountBrush());
 
             var secondaryText = new TextBlock
             {
@@ -82,7 +82,7 @@ partial class MainWindow : global::Avalonia.Controls.Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             leftPanel.Children.Add(secondaryText);
-            BindTo(secondaryText, TextBlock.TextProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.awe());
+            BindTo(secondaryText, TextBlock.TextProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.AdjustmentTimestampText());
 
             var valueText = new TextBlock
             {
@@ -92,8 +92,8 @@ partial class MainWindow : global::Avalonia.Controls.Window
             // Without this the value would default to column 0 and overlap the caption stack.
             Grid.SetColumn(valueText, 1);
             grid.Children.Add(valueText);
-            BindTo(valueText, TextBlock.TextProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.awg());
-            BindTo(valueText, TextBlock.ForegroundProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.awc());
+            BindTo(valueText, TextBlock.TextProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.AdjustmentAmountText());
+            BindTo(valueText, TextBlock.ForegroundProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.AdjustmentAmountBrush());
 
             var rightPanel = new StackPanel
             {
@@ -110,7 +110,7 @@ partial class MainWindow : global::Avalonia.Controls.Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             rightPanel.Children.Add(infoText);
-            BindTo(infoText, TextBlock.TextProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.awi());
+            BindTo(infoText, TextBlock.TextProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.AdjustmentAccountBalanceText());
 
             var deleteButton = new Button();
             rightPanel.Children.Add(deleteButton);
@@ -118,7 +118,7 @@ partial class MainWindow : global::Avalonia.Controls.Window
             deleteButton.Classes.Add("delete-icon");
             deleteButton.Content = "\uE74D";
             // A bound command whose CanExecute returns false leaves the button disabled.
-            BindTo(deleteButton, Button.CommandProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.awk());
+            BindTo(deleteButton, Button.CommandProperty, global::CompiledAvaloniaXaml.XamlIlHelpers.AdjustmentDeleteCommand());
             ToolTip.SetTip(deleteButton, "Delete Balance Entry");
 
             // Bindings stay unresolved until the returned card gets a DataContext from where it is

@@ -1,11 +1,11 @@
 /*
  * Builds one trade card as a live Avalonia control tree. The tree is a Border around a vertical
  * stack holding a three-column header grid, a dim detail line, an entry list, a row shown only
- * while a bound flag is true, and a right-aligned pair of add buttons. For each control, Build_2
+ * while a bound flag is true, and a right-aligned pair of add buttons. For each control, BuildOpenTrade
  * creates it, calls BeginInit, attaches it to its parent and pushes it on the context's parent
  * stack. It then sets properties and bindings, pops it and calls EndInit. Text, visibility, list
  * and command values all come from compiled bindings against the card's DataContext. List entries
- * are produced by Build_3 through a DataTemplate keyed to TradeEntryViewModel.
+ * are produced by BuildOpenTradeEntry through a DataTemplate keyed to TradeEntryViewModel.
  */
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -18,18 +18,18 @@ namespace TradeJournal.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_2
+    private partial class CompiledCards
     {
         /// <summary>
-        /// Returns the finished card root as object. P_0 is the service provider handed to the
+        /// Returns the finished card root as object. serviceProvider is handed on to the
         /// context, and every control built below hangs off the one Border created first.
         /// </summary>
-        public static unsafe object Build_2(global::System.IServiceProvider P_0)
+        public static unsafe object BuildOpenTrade(global::System.IServiceProvider serviceProvider)
         {
             // The context carries the parent stack and the target property that markup extensions
             // read. Every PushParent below is matched by a PopParent on this same context, and a
             // missing pop would leave later controls seen under the wrong parent.
-            global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> context = CompiledAvaloniaXaml.XamlIlContext.CreateContext<TradeJournal.Views.MainWindow>((global::System.IServiceProvider)P_0);
+            global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> context = CompiledAvaloniaXaml.XamlIlContext.CreateContext<TradeJournal.Views.MainWindow>(serviceProvider);
             // The root Border is stored on the context before any child exists. It is the same
             // object returned at the end of the method.
             context.IntermediateRoot = new global::Avalonia.Controls.Border();
@@ -117,9 +117,9 @@ public partial class MainWindow : Window
             global::Avalonia.Controls.TextBlock textBlock6 = part8;
             global::Avalonia.StyledProperty<global::System.String> textProperty = global::Avalonia.Controls.TextBlock.TextProperty;
             // This is a one-step compiled path from the DataContext through the property that
-            // XamlIlHelpers.aum supplies. The INPC accessor listens for PropertyChanged, so the
+            // XamlIlHelpers.TradeSymbol supplies. The INPC accessor listens for PropertyChanged, so the
             // text updates only when the view model raises it for that property.
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.aum(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeSymbol(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider1 = context;
             // ProvideValue reads the target property from the context. It is therefore set just
             // before the call and cleared right after, so the next extension never sees a stale
@@ -154,8 +154,8 @@ public partial class MainWindow : Window
             global::Avalonia.Controls.TextBlock textBlock11 = textBlock4;
             textProperty = global::Avalonia.Controls.TextBlock.TextProperty;
             // This follows the first value's pattern but binds through the property from
-            // XamlIlHelpers.auo, so each header value tracks its own view-model property.
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension2 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.auo(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            // XamlIlHelpers.TradeDirection, so each header value tracks its own view-model property.
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension2 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeDirection(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider2 = context;
             context.ProvideTargetProperty = (object)global::Avalonia.Controls.TextBlock.TextProperty;
             global::Avalonia.Data.CompiledBinding compiledBinding2 = compiledBindingExtension2.ProvideValue((global::System.IServiceProvider)provider2);
@@ -183,9 +183,9 @@ public partial class MainWindow : Window
             global::Avalonia.Controls.TextBlock textBlock15 = textBlock4;
             global::Avalonia.Controls.TextBlock textBlock16 = textBlock4;
             textProperty = global::Avalonia.Controls.TextBlock.TextProperty;
-            // The third value binds through the property from XamlIlHelpers.auq. It updates
+            // The third value binds through the property from XamlIlHelpers.TradeDisplayNumber. It updates
             // independently of the other two.
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension3 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.auq(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension3 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeDisplayNumber(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider3 = context;
             context.ProvideTargetProperty = (object)global::Avalonia.Controls.TextBlock.TextProperty;
             global::Avalonia.Data.CompiledBinding compiledBinding3 = compiledBindingExtension3.ProvideValue((global::System.IServiceProvider)provider3);
@@ -216,9 +216,9 @@ public partial class MainWindow : Window
             global::Avalonia.Controls.TextBlock textBlock20 = textBlock4;
             global::Avalonia.Controls.TextBlock textBlock21 = textBlock4;
             textProperty = global::Avalonia.Controls.TextBlock.TextProperty;
-            // The side note binds through the property from XamlIlHelpers.aus and is shown in
+            // The side note binds through the property from XamlIlHelpers.TradeDateRangeText and is shown in
             // light gray like the third header value.
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension4 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.aus(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension4 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeDateRangeText(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider4 = context;
             context.ProvideTargetProperty = (object)global::Avalonia.Controls.TextBlock.TextProperty;
             global::Avalonia.Data.CompiledBinding compiledBinding4 = compiledBindingExtension4.ProvideValue((global::System.IServiceProvider)provider4);
@@ -258,19 +258,19 @@ public partial class MainWindow : Window
             global::Avalonia.Controls.Button button6 = part11;
             // Content comes from the DataContext, so the button face changes with the view model.
             // ContentProperty is recorded as the target while ProvideValue runs.
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension5 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.auu(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension5 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeAttachmentsLabel(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider5 = context;
             context.ProvideTargetProperty = (object)global::Avalonia.Controls.ContentControl.ContentProperty;
             global::Avalonia.Data.CompiledBinding compiledBinding5 = compiledBindingExtension5.ProvideValue((global::System.IServiceProvider)provider5);
             context.ProvideTargetProperty = (object)null;
-            // The Content binding is applied through XamlDynamicSetters.axp rather than the direct
+            // The Content binding is applied through XamlDynamicSetters.BindContent rather than the direct
             // Bind call used for Text and Command.
-            global::CompiledAvaloniaXaml.XamlDynamicSetters.axp(button6, compiledBinding5);
+            global::CompiledAvaloniaXaml.XamlDynamicSetters.BindContent(button6, compiledBinding5);
             global::Avalonia.Controls.Button button7 = button5;
             global::Avalonia.StyledProperty<global::System.Windows.Input.ICommand> commandProperty = global::Avalonia.Controls.Button.CommandProperty;
             // Clicking runs the bound ICommand. While its CanExecute returns false the button is
             // disabled, and with a null command a click does nothing.
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension6 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.auw(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension6 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeOpenAttachmentsCommand(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider6 = context;
             context.ProvideTargetProperty = (object)global::Avalonia.Controls.Button.CommandProperty;
             global::Avalonia.Data.CompiledBinding compiledBinding6 = compiledBindingExtension6.ProvideValue((global::System.IServiceProvider)provider6);
@@ -304,7 +304,7 @@ public partial class MainWindow : Window
             global::Avalonia.StyledProperty<global::System.Windows.Input.ICommand> commandProperty2 = global::Avalonia.Controls.Button.CommandProperty;
             // The delete command is bound like the attachments command. The button only invokes
             // it, so any confirmation or removal depends on the bound command.
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension7 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.auy(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension7 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeDeleteCommand(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider7 = context;
             context.ProvideTargetProperty = (object)global::Avalonia.Controls.Button.CommandProperty;
             global::Avalonia.Data.CompiledBinding compiledBinding7 = compiledBindingExtension7.ProvideValue((global::System.IServiceProvider)provider7);
@@ -332,9 +332,9 @@ public partial class MainWindow : Window
             global::Avalonia.Controls.TextBlock textBlock25 = textBlock4;
             global::Avalonia.Controls.TextBlock textBlock26 = textBlock4;
             textProperty = global::Avalonia.Controls.TextBlock.TextProperty;
-            // The detail line binds through the property from XamlIlHelpers.ava and updates on
+            // The detail line binds through the property from XamlIlHelpers.TradeNotes and updates on
             // PropertyChanged like the header values.
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension8 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.ava(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension8 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeNotes(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider8 = context;
             context.ProvideTargetProperty = (object)global::Avalonia.Controls.TextBlock.TextProperty;
             global::Avalonia.Data.CompiledBinding compiledBinding8 = compiledBindingExtension8.ProvideValue((global::System.IServiceProvider)provider8);
@@ -361,7 +361,7 @@ public partial class MainWindow : Window
             // collection that raises change notifications adds or removes entries without
             // rebuilding the card.
             global::Avalonia.StyledProperty<global::System.Collections.IEnumerable> itemsSourceProperty = global::Avalonia.Controls.ItemsControl.ItemsSourceProperty;
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension9 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.avc(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension9 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeEntries(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider9 = context;
             context.ProvideTargetProperty = (object)global::Avalonia.Controls.ItemsControl.ItemsSourceProperty;
             global::Avalonia.Data.CompiledBinding compiledBinding9 = compiledBindingExtension9.ProvideValue((global::System.IServiceProvider)provider9);
@@ -376,9 +376,9 @@ public partial class MainWindow : Window
             // DataType restricts the template to TradeEntryViewModel items. An item of any other
             // type does not match this template.
             dataTemplate3.DataType = ((global::System.Type)typeof(TradeEntryViewModel));
-            // Content is a deferred factory over Build_3 that shares this context. The per-entry
+            // Content is a deferred factory over BuildOpenTradeEntry that shares this context. The per-entry
             // controls are created whenever the template is applied, not while the card is built.
-            dataTemplate3.Content = (object)global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<global::Avalonia.Controls.Control>((global::System.IntPtr)(delegate*<global::System.IServiceProvider, global::System.Object>)(&XamlClosure_2.Build_3), (global::System.IServiceProvider)context);
+            dataTemplate3.Content = global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<global::Avalonia.Controls.Control>((global::System.IntPtr)(delegate*<global::System.IServiceProvider, object>)(&CompiledCards.BuildOpenTradeEntry), context);
             context.PopParent();
             // The template is assigned only once it is complete. The ItemsControl uses it for
             // every item in ItemsSource.
@@ -402,7 +402,7 @@ public partial class MainWindow : Window
             // When the bound value is false, the row is not shown and takes no layout space. Its
             // bindings stay attached, so it reappears as soon as the value turns true.
             global::Avalonia.StyledProperty<global::System.Boolean> isVisibleProperty = global::Avalonia.Visual.IsVisibleProperty;
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension10 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.avs(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension10 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeHasSummary(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider10 = context;
             context.ProvideTargetProperty = (object)global::Avalonia.Visual.IsVisibleProperty;
             global::Avalonia.Data.CompiledBinding compiledBinding10 = compiledBindingExtension10.ProvideValue((global::System.IServiceProvider)provider10);
@@ -419,9 +419,9 @@ public partial class MainWindow : Window
             global::Avalonia.Controls.TextBlock textBlock30 = textBlock4;
             global::Avalonia.Controls.TextBlock textBlock31 = textBlock4;
             textProperty = global::Avalonia.Controls.TextBlock.TextProperty;
-            // The row text binds through the property from XamlIlHelpers.avu. It updates on
+            // The row text binds through the property from XamlIlHelpers.TradeSummaryText. It updates on
             // PropertyChanged whether or not the row is visible.
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension11 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.avu(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension11 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeSummaryText(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider11 = context;
             context.ProvideTargetProperty = (object)global::Avalonia.Controls.TextBlock.TextProperty;
             global::Avalonia.Data.CompiledBinding compiledBinding11 = compiledBindingExtension11.ProvideValue((global::System.IServiceProvider)provider11);
@@ -468,9 +468,9 @@ public partial class MainWindow : Window
             // The label is fixed text, unlike the attachments button whose face is bound.
             button17.Content = (object)"Add While";
             global::Avalonia.StyledProperty<global::System.Windows.Input.ICommand> commandProperty3 = global::Avalonia.Controls.Button.CommandProperty;
-            // The mid-trade entry command binds through the property from XamlIlHelpers.avw.
+            // The mid-trade entry command binds through the property from XamlIlHelpers.TradeAddWhileCommand.
             // CanExecute controls whether this button is enabled.
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension12 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.avw(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension12 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeAddWhileCommand(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider12 = context;
             context.ProvideTargetProperty = (object)global::Avalonia.Controls.Button.CommandProperty;
             global::Avalonia.Data.CompiledBinding compiledBinding12 = compiledBindingExtension12.ProvideValue((global::System.IServiceProvider)provider12);
@@ -493,9 +493,9 @@ public partial class MainWindow : Window
             button21.Classes.Add("primary");
             button21.Content = (object)"Add Exit";
             global::Avalonia.StyledProperty<global::System.Windows.Input.ICommand> commandProperty4 = global::Avalonia.Controls.Button.CommandProperty;
-            // The exit command binds through the property from XamlIlHelpers.avy. It is enabled or
+            // The exit command binds through the property from XamlIlHelpers.TradeAddExitCommand. It is enabled or
             // disabled on its own, separately from the mid-trade button.
-            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension13 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension((global::Avalonia.Data.CompiledBindingPath)new global::Avalonia.Data.CompiledBindingPathBuilder().Property((global::Avalonia.Data.Core.IPropertyInfo)CompiledAvaloniaXaml.XamlIlHelpers.avy(), new global::System.Func<global::System.WeakReference<object>, global::Avalonia.Data.Core.IPropertyInfo, global::Avalonia.Data.Core.Plugins.IPropertyAccessor>(global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)).Build());
+            global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension13 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeAddExitCommand(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider13 = context;
             context.ProvideTargetProperty = (object)global::Avalonia.Controls.Button.CommandProperty;
             global::Avalonia.Data.CompiledBinding compiledBinding13 = compiledBindingExtension13.ProvideValue((global::System.IServiceProvider)provider13);
