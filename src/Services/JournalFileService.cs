@@ -214,8 +214,8 @@ public sealed class JournalFileService : IDisposable
                             using (var metadata = archive.CreateEntry("journal.json").Open()) metadata.Write(bytes);
                             foreach (var attachment in AllAttachments(snapshot))
                             using (var input = File.OpenRead(GetAttachmentPath(attachment)))
-                            using (var output2 = archive.CreateEntry(ArchivePath(attachment), CompressionLevel.Fastest).Open())
-                                input.CopyTo(output2);
+                            using (var entryOutput = archive.CreateEntry(ArchivePath(attachment), CompressionLevel.Fastest).Open())
+                                input.CopyTo(entryOutput);
                         }
                         output.Flush(true);
                     }

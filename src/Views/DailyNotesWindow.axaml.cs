@@ -95,11 +95,11 @@ public sealed class DailyNotesWindow : Window
 
     private void AddSection(StackPanel parent,string title,IEnumerable<JournalAttachment> files)
     {
-        var array=files.ToArray();
+        var attachmentFiles=files.ToArray();
         var panel=new StackPanel{Spacing=6};
-        panel.Children.Add(new TextBlock{Text=$"{title} ({array.Length})",Foreground=Brushes.LightGray,FontWeight=FontWeight.SemiBold});
-        if(array.Length==0)panel.Children.Add(new TextBlock{Text="No attachments",Foreground=Brushes.Gray,FontSize=12});
-        foreach(var file in array)
+        panel.Children.Add(new TextBlock{Text=$"{title} ({attachmentFiles.Length})",Foreground=Brushes.LightGray,FontWeight=FontWeight.SemiBold});
+        if(attachmentFiles.Length==0)panel.Children.Add(new TextBlock{Text="No attachments",Foreground=Brushes.Gray,FontSize=12});
+        foreach(var file in attachmentFiles)
         {
             attachments[file.Id]=file;
             var row=new Grid{ColumnDefinitions=new("*,Auto"),ColumnSpacing=8};

@@ -27,9 +27,9 @@ namespace TradeJournal.Views
             // Marks the border as a drop target. No drop handler is attached in this method.
             DragDrop.SetAllowDrop(row, true);
 
-            // Date gets 120 pixels and symbol 150. Notes take the remaining width, and the buttons
-            // take only what they need. Because notes wrap inside the star column, a long note
-            // makes the row taller instead of wider.
+            // The time gets 120 pixels and the kind 150. The description takes the remaining width,
+            // and the buttons take only what they need. Because the description wraps inside the
+            // star column, a long one makes the row taller instead of wider.
             var grid = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("120,150,*,Auto")
@@ -46,22 +46,22 @@ namespace TradeJournal.Views
             dateText.Bind(TextBlock.TextProperty, new Binding("TimestampText"));
             grid.Children.Add(dateText);
 
-            var symbolText = new TextBlock
+            var kindText = new TextBlock
             {
                 Foreground = new SolidColorBrush(Color.Parse("#858585"))
             };
-            Grid.SetColumn(symbolText, 1);
-            symbolText.Bind(TextBlock.TextProperty, new Binding("KindText"));
-            grid.Children.Add(symbolText);
+            Grid.SetColumn(kindText, 1);
+            kindText.Bind(TextBlock.TextProperty, new Binding("KindText"));
+            grid.Children.Add(kindText);
 
-            var notesText = new TextBlock
+            var descriptionText = new TextBlock
             {
                 TextWrapping = TextWrapping.Wrap,
                 Foreground = new SolidColorBrush(Color.Parse("#CCCCCC"))
             };
-            Grid.SetColumn(notesText, 2);
-            notesText.Bind(TextBlock.TextProperty, new Binding("Description"));
-            grid.Children.Add(notesText);
+            Grid.SetColumn(descriptionText, 2);
+            descriptionText.Bind(TextBlock.TextProperty, new Binding("Description"));
+            grid.Children.Add(descriptionText);
 
             var actions = new StackPanel
             {

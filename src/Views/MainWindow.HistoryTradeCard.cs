@@ -98,9 +98,9 @@ public partial class MainWindow : Window
         Grid.SetColumn(directionText, 2);
         collapsedRow.Children.Add(directionText);
 
-        var quantityText = HeadlineText("DisplayNumber", secondaryBrush, 16, false);
-        Grid.SetColumn(quantityText, 3);
-        collapsedRow.Children.Add(quantityText);
+        var numberText = HeadlineText("DisplayNumber", secondaryBrush, 16, false);
+        Grid.SetColumn(numberText, 3);
+        collapsedRow.Children.Add(numberText);
 
         var notesText = BoundText("Notes", mutedBrush);
         notesText.VerticalAlignment = VerticalAlignment.Center;

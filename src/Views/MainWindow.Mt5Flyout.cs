@@ -12,12 +12,12 @@ namespace TradeJournal.Views;
 
 public partial class MainWindow : Window
 {
-    private void MapRowToTask_Pointer(object? sender, PointerEventArgs e)
+    private void Mt5Info_PointerEntered(object? sender, PointerEventArgs e)
     {
         OpenMt5Flyout();
     }
 
-    private void MapRowToTask_Click(object? sender, RoutedEventArgs e)
+    private void Mt5Info_Click(object? sender, RoutedEventArgs e)
     {
         OpenMt5Flyout();
     }

@@ -24,8 +24,8 @@ public partial class MainWindow : Window
         InitializeComponent();
         mt5Info = this.FindControl<Button>("Mt5InfoButton")!;
         mt5Flyout = new Flyout();
-        mt5Info.PointerEntered += MapRowToTask_Pointer;
-        mt5Info.Click += MapRowToTask_Click;
+        mt5Info.PointerEntered += Mt5Info_PointerEntered;
+        mt5Info.Click += Mt5Info_Click;
         AddHandler(DragDrop.DragOverEvent, (_, e) =>
         {
             ClearDropTarget();
