@@ -38,81 +38,81 @@ public partial class MainWindow : Window
             // obj3, border3, border4, part1 and intermediateRoot3 all refer to this one Border,
             // not copies. A property set through any of these aliases changes the card itself.
             global::Avalonia.Controls.Border border3 = (global::Avalonia.Controls.Border)obj3;
-            context.PushParent((object)border3);
+            context.PushParent(border3);
             object intermediateRoot3 = obj3;
             global::Avalonia.Controls.Border border4 = border3;
-            ((global::Avalonia.StyledElement)border4).Classes.Add("trade-card");
+            border4.Classes.Add("trade-card");
             // Turns the card into a drop target, so DragDrop events are raised on it. With false,
             // dragged items cannot be dropped onto the card.
-            global::Avalonia.Input.DragDrop.SetAllowDrop((global::Avalonia.Interactivity.Interactive)border4, (global::System.Boolean)true);
+            global::Avalonia.Input.DragDrop.SetAllowDrop(border4, true);
             global::Avalonia.Controls.Border part1 = border4;
             // A Border holds exactly one Child, so every part of the card goes into this vertical
             // StackPanel.
             global::Avalonia.Controls.StackPanel stackPanel2 = new global::Avalonia.Controls.StackPanel();
             global::Avalonia.Controls.StackPanel stackPanel3 = stackPanel2;
-            ((global::System.ComponentModel.ISupportInitialize)stackPanel2).BeginInit();
-            ((global::Avalonia.Controls.Decorator)part1).Child = (global::Avalonia.Controls.Control)stackPanel2;
+            stackPanel2.BeginInit();
+            part1.Child = stackPanel2;
             // part2, part3 and stackPanel3 all name the outer stack. part2 keeps that meaning and
             // later receives the detail text, list, row and buttons. part3 is reassigned to the
             // button row further down.
             global::Avalonia.Controls.StackPanel part2 = stackPanel3;
             global::Avalonia.Controls.StackPanel part3 = part2;
-            context.PushParent((object)part3);
+            context.PushParent(part3);
             // Eight pixels separate stacked children. With all five children visible there are
             // four gaps, which add 32 pixels to the card's height.
-            part3.Spacing = (global::System.Double)8.0;
+            part3.Spacing = 8.0;
             global::Avalonia.Controls.StackPanel part4 = part3;
             global::Avalonia.Controls.StackPanel stackPanel4 = part3;
-            global::Avalonia.Controls.Controls children2 = ((global::Avalonia.Controls.Panel)part3).Children;
+            global::Avalonia.Controls.Controls children2 = part3.Children;
             // The header grid is the outer stack's first child. It spreads the values, a side note
             // and the icon buttons across one line.
             global::Avalonia.Controls.Grid grid2 = new global::Avalonia.Controls.Grid();
             global::Avalonia.Controls.Grid grid3 = grid2;
-            ((global::System.ComponentModel.ISupportInitialize)grid2).BeginInit();
-            children2.Add((global::Avalonia.Controls.Control)grid2);
+            grid2.BeginInit();
+            children2.Add(grid2);
             global::Avalonia.Controls.Grid grid4 = grid3;
             global::Avalonia.Controls.Grid part5 = grid4;
-            context.PushParent((object)part5);
+            context.PushParent(part5);
             global::Avalonia.Controls.Grid grid5 = part5;
             global::Avalonia.Controls.Grid grid6 = part5;
             // Column 0 is one star and takes whatever width the two Auto columns leave. For
             // example, a 600-pixel card with an 84-pixel note column and a 70-pixel button column
             // leaves 446 pixels for the header values.
             global::Avalonia.Controls.ColumnDefinitions columnDefinitions2 = new global::Avalonia.Controls.ColumnDefinitions();
-            ((global::Avalonia.Collections.AvaloniaList<global::Avalonia.Controls.ColumnDefinition>)columnDefinitions2).Capacity = 3;
-            ((global::Avalonia.Collections.AvaloniaList<global::Avalonia.Controls.ColumnDefinition>)columnDefinitions2).Add(new global::Avalonia.Controls.ColumnDefinition((global::Avalonia.Controls.GridLength)new global::Avalonia.Controls.GridLength(1.0, global::Avalonia.Controls.GridUnitType.Star)));
-            ((global::Avalonia.Collections.AvaloniaList<global::Avalonia.Controls.ColumnDefinition>)columnDefinitions2).Add(new global::Avalonia.Controls.ColumnDefinition((global::Avalonia.Controls.GridLength)new global::Avalonia.Controls.GridLength(0.0, global::Avalonia.Controls.GridUnitType.Auto)));
-            ((global::Avalonia.Collections.AvaloniaList<global::Avalonia.Controls.ColumnDefinition>)columnDefinitions2).Add(new global::Avalonia.Controls.ColumnDefinition((global::Avalonia.Controls.GridLength)new global::Avalonia.Controls.GridLength(0.0, global::Avalonia.Controls.GridUnitType.Auto)));
+            columnDefinitions2.Capacity = 3;
+            columnDefinitions2.Add(new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(1.0, global::Avalonia.Controls.GridUnitType.Star)));
+            columnDefinitions2.Add(new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(0.0, global::Avalonia.Controls.GridUnitType.Auto)));
+            columnDefinitions2.Add(new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(0.0, global::Avalonia.Controls.GridUnitType.Auto)));
             // The column set is in place before any child is added. Children without an explicit
             // Grid.Column, such as the header value stack, land in column 0.
-            grid6.ColumnDefinitions = (global::Avalonia.Controls.ColumnDefinitions)columnDefinitions2;
-            global::Avalonia.Controls.Controls children3 = ((global::Avalonia.Controls.Panel)grid5).Children;
+            grid6.ColumnDefinitions = columnDefinitions2;
+            global::Avalonia.Controls.Controls children3 = grid5.Children;
             // This horizontal stack holds the three header values in column 0 of the grid.
             global::Avalonia.Controls.StackPanel stackPanel5 = new global::Avalonia.Controls.StackPanel();
             global::Avalonia.Controls.StackPanel stackPanel6 = stackPanel5;
-            ((global::System.ComponentModel.ISupportInitialize)stackPanel5).BeginInit();
-            children3.Add((global::Avalonia.Controls.Control)stackPanel5);
+            stackPanel5.BeginInit();
+            children3.Add(stackPanel5);
             global::Avalonia.Controls.StackPanel stackPanel7 = stackPanel6;
             global::Avalonia.Controls.StackPanel part6 = stackPanel7;
-            context.PushParent((object)part6);
+            context.PushParent(part6);
             // Horizontal with 10-pixel spacing, the three values sit in one row. Three text blocks
             // give two gaps, 20 pixels in all, on top of their own text widths.
             part6.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
-            ((global::Avalonia.Layout.Layoutable)part6).VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
-            part6.Spacing = (global::System.Double)10.0;
+            part6.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
+            part6.Spacing = 10.0;
             global::Avalonia.Controls.StackPanel part7 = part6;
             global::Avalonia.Controls.StackPanel stackPanel8 = part6;
-            global::Avalonia.Controls.Controls children4 = ((global::Avalonia.Controls.Panel)part6).Children;
+            global::Avalonia.Controls.Controls children4 = part6.Children;
             // The first header value is a TextBlock whose text follows the view model.
             global::Avalonia.Controls.TextBlock textBlock2 = new global::Avalonia.Controls.TextBlock();
             global::Avalonia.Controls.TextBlock textBlock3 = textBlock2;
-            ((global::System.ComponentModel.ISupportInitialize)textBlock2).BeginInit();
-            children4.Add((global::Avalonia.Controls.Control)textBlock2);
+            textBlock2.BeginInit();
+            children4.Add(textBlock2);
             global::Avalonia.Controls.TextBlock textBlock4 = textBlock3;
             global::Avalonia.Controls.TextBlock part8 = textBlock4;
             // The text block is pushed so the binding built next has it as the current parent in
             // the context. It is popped once its properties are set.
-            context.PushParent((object)part8);
+            context.PushParent(part8);
             global::Avalonia.Controls.TextBlock textBlock5 = part8;
             global::Avalonia.Controls.TextBlock textBlock6 = part8;
             global::Avalonia.StyledProperty<global::System.String> textProperty = global::Avalonia.Controls.TextBlock.TextProperty;
@@ -124,32 +124,32 @@ public partial class MainWindow : Window
             // ProvideValue reads the target property from the context. It is therefore set just
             // before the call and cleared right after, so the next extension never sees a stale
             // target.
-            context.ProvideTargetProperty = (object)global::Avalonia.Controls.TextBlock.TextProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding = compiledBindingExtension.ProvideValue((global::System.IServiceProvider)provider1);
-            context.ProvideTargetProperty = (object)null;
-            ((global::Avalonia.AvaloniaObject)textBlock6).Bind((global::Avalonia.AvaloniaProperty)textProperty, (global::Avalonia.Data.BindingBase)compiledBinding);
+            context.ProvideTargetProperty = global::Avalonia.Controls.TextBlock.TextProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding = compiledBindingExtension.ProvideValue(provider1);
+            context.ProvideTargetProperty = null;
+            textBlock6.Bind(textProperty, compiledBinding);
             // The text is 19 pixels, semibold and opaque near-white (243,243,243), the largest and
             // brightest value on the card.
-            textBlock5.FontSize = (global::System.Double)19.0;
+            textBlock5.FontSize = 19.0;
             textBlock5.FontWeight = global::Avalonia.Media.FontWeight.SemiBold;
-            textBlock5.Foreground = (global::Avalonia.Media.IBrush)new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(new global::Avalonia.Media.Color((global::System.Byte)255, (global::System.Byte)243, (byte)243, (byte)243));
-            ((global::Avalonia.Layout.Layoutable)textBlock5).VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
+            textBlock5.Foreground = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(new global::Avalonia.Media.Color(255, 243, 243, 243));
+            textBlock5.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
             // The pop happens before EndInit, so the parent stack is back on the header stack when
             // this text block finishes initializing.
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)textBlock4).EndInit();
+            textBlock4.EndInit();
             // part7 is the same header stack as part6, so this second text block joins the row
             // directly after the first.
-            global::Avalonia.Controls.Controls children5 = ((global::Avalonia.Controls.Panel)part7).Children;
+            global::Avalonia.Controls.Controls children5 = part7.Children;
             global::Avalonia.Controls.TextBlock textBlock7 = new global::Avalonia.Controls.TextBlock();
             global::Avalonia.Controls.TextBlock textBlock8 = textBlock7;
-            ((global::System.ComponentModel.ISupportInitialize)textBlock7).BeginInit();
-            children5.Add((global::Avalonia.Controls.Control)textBlock7);
+            textBlock7.BeginInit();
+            children5.Add(textBlock7);
             global::Avalonia.Controls.TextBlock textBlock9 = textBlock8;
             // textBlock4 is reused for every following TextBlock. The first block's EndInit has
             // already run, so from here on textBlock4 no longer refers to it.
             textBlock4 = textBlock9;
-            context.PushParent((object)textBlock4);
+            context.PushParent(textBlock4);
             global::Avalonia.Controls.TextBlock textBlock10 = textBlock4;
             global::Avalonia.Controls.TextBlock textBlock11 = textBlock4;
             textProperty = global::Avalonia.Controls.TextBlock.TextProperty;
@@ -157,29 +157,29 @@ public partial class MainWindow : Window
             // XamlIlHelpers.TradeDirection, so each header value tracks its own view-model property.
             global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension2 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeDirection(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider2 = context;
-            context.ProvideTargetProperty = (object)global::Avalonia.Controls.TextBlock.TextProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding2 = compiledBindingExtension2.ProvideValue((global::System.IServiceProvider)provider2);
-            context.ProvideTargetProperty = (object)null;
-            ((global::Avalonia.AvaloniaObject)textBlock11).Bind((global::Avalonia.AvaloniaProperty)textProperty, (global::Avalonia.Data.BindingBase)compiledBinding2);
+            context.ProvideTargetProperty = global::Avalonia.Controls.TextBlock.TextProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding2 = compiledBindingExtension2.ProvideValue(provider2);
+            context.ProvideTargetProperty = null;
+            textBlock11.Bind(textProperty, compiledBinding2);
             // The size and weight match the first value, so the two read as a pair on the same
             // baseline.
-            textBlock10.FontSize = (global::System.Double)19.0;
+            textBlock10.FontSize = 19.0;
             textBlock10.FontWeight = global::Avalonia.Media.FontWeight.SemiBold;
             // Opaque light blue (117,190,255) sets this value apart from the near-white one beside
             // it.
-            textBlock10.Foreground = (global::Avalonia.Media.IBrush)new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(new global::Avalonia.Media.Color((global::System.Byte)255, (global::System.Byte)117, (byte)190, (byte)255));
-            ((global::Avalonia.Layout.Layoutable)textBlock10).VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
+            textBlock10.Foreground = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(new global::Avalonia.Media.Color(255, 117, 190, 255));
+            textBlock10.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)textBlock9).EndInit();
-            global::Avalonia.Controls.Controls children6 = ((global::Avalonia.Controls.Panel)part7).Children;
+            textBlock9.EndInit();
+            global::Avalonia.Controls.Controls children6 = part7.Children;
             global::Avalonia.Controls.TextBlock textBlock12 = new global::Avalonia.Controls.TextBlock();
             global::Avalonia.Controls.TextBlock textBlock13 = textBlock12;
-            ((global::System.ComponentModel.ISupportInitialize)textBlock12).BeginInit();
-            children6.Add((global::Avalonia.Controls.Control)textBlock12);
+            textBlock12.BeginInit();
+            children6.Add(textBlock12);
             global::Avalonia.Controls.TextBlock textBlock14 = textBlock13;
             textBlock4 = textBlock14;
             // This is the third header value, pushed and bound exactly like the two before it.
-            context.PushParent((object)textBlock4);
+            context.PushParent(textBlock4);
             global::Avalonia.Controls.TextBlock textBlock15 = textBlock4;
             global::Avalonia.Controls.TextBlock textBlock16 = textBlock4;
             textProperty = global::Avalonia.Controls.TextBlock.TextProperty;
@@ -187,32 +187,32 @@ public partial class MainWindow : Window
             // independently of the other two.
             global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension3 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeDisplayNumber(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider3 = context;
-            context.ProvideTargetProperty = (object)global::Avalonia.Controls.TextBlock.TextProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding3 = compiledBindingExtension3.ProvideValue((global::System.IServiceProvider)provider3);
-            context.ProvideTargetProperty = (object)null;
-            ((global::Avalonia.AvaloniaObject)textBlock16).Bind((global::Avalonia.AvaloniaProperty)textProperty, (global::Avalonia.Data.BindingBase)compiledBinding3);
+            context.ProvideTargetProperty = global::Avalonia.Controls.TextBlock.TextProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding3 = compiledBindingExtension3.ProvideValue(provider3);
+            context.ProvideTargetProperty = null;
+            textBlock16.Bind(textProperty, compiledBinding3);
             // The text is 16 pixels, regular weight and light gray (204,204,204), so the third
             // value is smaller and quieter than the two before it.
-            textBlock15.FontSize = (global::System.Double)16.0;
-            textBlock15.Foreground = (global::Avalonia.Media.IBrush)new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(new global::Avalonia.Media.Color((global::System.Byte)255, (global::System.Byte)204, (byte)204, (byte)204));
-            ((global::Avalonia.Layout.Layoutable)textBlock15).VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
+            textBlock15.FontSize = 16.0;
+            textBlock15.Foreground = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(new global::Avalonia.Media.Color(255, 204, 204, 204));
+            textBlock15.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)textBlock14).EndInit();
+            textBlock14.EndInit();
             // Closing the header value stack returns the parent stack to the grid, which receives
             // the side note and the button stack next.
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)stackPanel7).EndInit();
-            global::Avalonia.Controls.Controls children7 = ((global::Avalonia.Controls.Panel)grid5).Children;
+            stackPanel7.EndInit();
+            global::Avalonia.Controls.Controls children7 = grid5.Children;
             global::Avalonia.Controls.TextBlock textBlock17 = new global::Avalonia.Controls.TextBlock();
             global::Avalonia.Controls.TextBlock textBlock18 = textBlock17;
-            ((global::System.ComponentModel.ISupportInitialize)textBlock17).BeginInit();
-            children7.Add((global::Avalonia.Controls.Control)textBlock17);
+            textBlock17.BeginInit();
+            children7.Add(textBlock17);
             global::Avalonia.Controls.TextBlock textBlock19 = textBlock18;
             textBlock4 = textBlock19;
-            context.PushParent((object)textBlock4);
+            context.PushParent(textBlock4);
             // Column 1 is Auto, so its width equals this text's width plus the 10-pixel right
             // margin set below. An empty string leaves only the margin.
-            global::Avalonia.Controls.Grid.SetColumn((global::Avalonia.Controls.Control)textBlock4, 1);
+            global::Avalonia.Controls.Grid.SetColumn(textBlock4, 1);
             global::Avalonia.Controls.TextBlock textBlock20 = textBlock4;
             global::Avalonia.Controls.TextBlock textBlock21 = textBlock4;
             textProperty = global::Avalonia.Controls.TextBlock.TextProperty;
@@ -220,49 +220,49 @@ public partial class MainWindow : Window
             // light gray like the third header value.
             global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension4 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeDateRangeText(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider4 = context;
-            context.ProvideTargetProperty = (object)global::Avalonia.Controls.TextBlock.TextProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding4 = compiledBindingExtension4.ProvideValue((global::System.IServiceProvider)provider4);
-            context.ProvideTargetProperty = (object)null;
-            ((global::Avalonia.AvaloniaObject)textBlock21).Bind((global::Avalonia.AvaloniaProperty)textProperty, (global::Avalonia.Data.BindingBase)compiledBinding4);
-            textBlock20.Foreground = (global::Avalonia.Media.IBrush)new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(new global::Avalonia.Media.Color((global::System.Byte)255, (global::System.Byte)204, (byte)204, (byte)204));
-            ((global::Avalonia.Layout.Layoutable)textBlock20).VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
-            ((global::Avalonia.Layout.Layoutable)textBlock20).Margin = (global::Avalonia.Thickness)new global::Avalonia.Thickness(0.0, 0.0, 10.0, 0.0);
+            context.ProvideTargetProperty = global::Avalonia.Controls.TextBlock.TextProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding4 = compiledBindingExtension4.ProvideValue(provider4);
+            context.ProvideTargetProperty = null;
+            textBlock21.Bind(textProperty, compiledBinding4);
+            textBlock20.Foreground = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(new global::Avalonia.Media.Color(255, 204, 204, 204));
+            textBlock20.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
+            textBlock20.Margin = new global::Avalonia.Thickness(0.0, 0.0, 10.0, 0.0);
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)textBlock19).EndInit();
-            global::Avalonia.Controls.Controls children8 = ((global::Avalonia.Controls.Panel)grid5).Children;
+            textBlock19.EndInit();
+            global::Avalonia.Controls.Controls children8 = grid5.Children;
             // This horizontal stack in column 2 holds the attachments and delete buttons, 6 pixels
             // apart.
             global::Avalonia.Controls.StackPanel stackPanel9 = new global::Avalonia.Controls.StackPanel();
             global::Avalonia.Controls.StackPanel stackPanel10 = stackPanel9;
-            ((global::System.ComponentModel.ISupportInitialize)stackPanel9).BeginInit();
-            children8.Add((global::Avalonia.Controls.Control)stackPanel9);
+            stackPanel9.BeginInit();
+            children8.Add(stackPanel9);
             global::Avalonia.Controls.StackPanel stackPanel11 = stackPanel10;
             global::Avalonia.Controls.StackPanel part9 = stackPanel11;
-            context.PushParent((object)part9);
-            global::Avalonia.Controls.Grid.SetColumn((global::Avalonia.Controls.Control)part9, 2);
+            context.PushParent(part9);
+            global::Avalonia.Controls.Grid.SetColumn(part9, 2);
             part9.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
-            part9.Spacing = (global::System.Double)6.0;
+            part9.Spacing = 6.0;
             global::Avalonia.Controls.StackPanel part10 = part9;
             global::Avalonia.Controls.StackPanel stackPanel12 = part9;
-            global::Avalonia.Controls.Controls children9 = ((global::Avalonia.Controls.Panel)part9).Children;
+            global::Avalonia.Controls.Controls children9 = part9.Children;
             // The attachments button has no style class of its own. Its face and action both come
             // from bindings.
             global::Avalonia.Controls.Button button2 = new global::Avalonia.Controls.Button();
             global::Avalonia.Controls.Button button3 = button2;
-            ((global::System.ComponentModel.ISupportInitialize)button2).BeginInit();
-            children9.Add((global::Avalonia.Controls.Control)button2);
+            button2.BeginInit();
+            children9.Add(button2);
             global::Avalonia.Controls.Button button4 = button3;
             global::Avalonia.Controls.Button part11 = button4;
-            context.PushParent((object)part11);
+            context.PushParent(part11);
             global::Avalonia.Controls.Button button5 = part11;
             global::Avalonia.Controls.Button button6 = part11;
             // Content comes from the DataContext, so the button face changes with the view model.
             // ContentProperty is recorded as the target while ProvideValue runs.
             global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension5 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeAttachmentsLabel(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider5 = context;
-            context.ProvideTargetProperty = (object)global::Avalonia.Controls.ContentControl.ContentProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding5 = compiledBindingExtension5.ProvideValue((global::System.IServiceProvider)provider5);
-            context.ProvideTargetProperty = (object)null;
+            context.ProvideTargetProperty = global::Avalonia.Controls.ContentControl.ContentProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding5 = compiledBindingExtension5.ProvideValue(provider5);
+            context.ProvideTargetProperty = null;
             // The Content binding is applied through XamlDynamicSetters.BindContent rather than the direct
             // Bind call used for Text and Command.
             global::CompiledAvaloniaXaml.XamlDynamicSetters.BindContent(button6, compiledBinding5);
@@ -272,25 +272,25 @@ public partial class MainWindow : Window
             // disabled, and with a null command a click does nothing.
             global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension6 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeOpenAttachmentsCommand(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider6 = context;
-            context.ProvideTargetProperty = (object)global::Avalonia.Controls.Button.CommandProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding6 = compiledBindingExtension6.ProvideValue((global::System.IServiceProvider)provider6);
-            context.ProvideTargetProperty = (object)null;
-            ((global::Avalonia.AvaloniaObject)button7).Bind((global::Avalonia.AvaloniaProperty)commandProperty, (global::Avalonia.Data.BindingBase)compiledBinding6);
+            context.ProvideTargetProperty = global::Avalonia.Controls.Button.CommandProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding6 = compiledBindingExtension6.ProvideValue(provider6);
+            context.ProvideTargetProperty = null;
+            button7.Bind(commandProperty, compiledBinding6);
             // The tooltip is a fixed string, not bound, so it stays the same whatever the bound
             // content shows.
-            global::Avalonia.Controls.ToolTip.SetTip((global::Avalonia.Controls.Control)button6, (object)"Trade Attachments");
+            global::Avalonia.Controls.ToolTip.SetTip(button6, "Trade Attachments");
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)button4).EndInit();
-            global::Avalonia.Controls.Controls children10 = ((global::Avalonia.Controls.Panel)part10).Children;
+            button4.EndInit();
+            global::Avalonia.Controls.Controls children10 = part10.Children;
             global::Avalonia.Controls.Button button8 = new global::Avalonia.Controls.Button();
             global::Avalonia.Controls.Button button9 = button8;
-            ((global::System.ComponentModel.ISupportInitialize)button8).BeginInit();
-            children10.Add((global::Avalonia.Controls.Control)button8);
+            button8.BeginInit();
+            children10.Add(button8);
             global::Avalonia.Controls.Button button10 = button9;
             // part11 now refers to the delete button. The attachments button's EndInit has already
             // run.
             part11 = button10;
-            context.PushParent((object)part11);
+            context.PushParent(part11);
             global::Avalonia.Controls.Button button11 = part11;
             global::Avalonia.Controls.Button button12 = part11;
             // Both classes are added. Styles may select either icon or delete-icon, and removing
@@ -299,36 +299,36 @@ public partial class MainWindow : Window
             button12.Classes.Add("delete-icon");
             // Content is a fixed one-character string, not bound. The button has no readable label
             // of its own, and the tooltip set below supplies one.
-            button11.Content = (object)"\uE74D";
+            button11.Content = "\uE74D";
             global::Avalonia.Controls.Button button13 = button11;
             global::Avalonia.StyledProperty<global::System.Windows.Input.ICommand> commandProperty2 = global::Avalonia.Controls.Button.CommandProperty;
             // The delete command is bound like the attachments command. The button only invokes
             // it, so any confirmation or removal depends on the bound command.
             global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension7 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeDeleteCommand(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider7 = context;
-            context.ProvideTargetProperty = (object)global::Avalonia.Controls.Button.CommandProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding7 = compiledBindingExtension7.ProvideValue((global::System.IServiceProvider)provider7);
-            context.ProvideTargetProperty = (object)null;
-            ((global::Avalonia.AvaloniaObject)button13).Bind((global::Avalonia.AvaloniaProperty)commandProperty2, (global::Avalonia.Data.BindingBase)compiledBinding7);
-            global::Avalonia.Controls.ToolTip.SetTip((global::Avalonia.Controls.Control)part11, (object)"Delete Trade");
+            context.ProvideTargetProperty = global::Avalonia.Controls.Button.CommandProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding7 = compiledBindingExtension7.ProvideValue(provider7);
+            context.ProvideTargetProperty = null;
+            button13.Bind(commandProperty2, compiledBinding7);
+            global::Avalonia.Controls.ToolTip.SetTip(part11, "Delete Trade");
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)button10).EndInit();
+            button10.EndInit();
             // This pops the button stack. The two pops that follow close the grid, leaving the
             // outer stack as the current parent.
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)stackPanel11).EndInit();
+            stackPanel11.EndInit();
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)grid4).EndInit();
+            grid4.EndInit();
             // part2 is still the outer stack, so this text becomes its second child, directly
             // under the header grid.
-            global::Avalonia.Controls.Controls children11 = ((global::Avalonia.Controls.Panel)part2).Children;
+            global::Avalonia.Controls.Controls children11 = part2.Children;
             global::Avalonia.Controls.TextBlock textBlock22 = new global::Avalonia.Controls.TextBlock();
             global::Avalonia.Controls.TextBlock textBlock23 = textBlock22;
-            ((global::System.ComponentModel.ISupportInitialize)textBlock22).BeginInit();
-            children11.Add((global::Avalonia.Controls.Control)textBlock22);
+            textBlock22.BeginInit();
+            children11.Add(textBlock22);
             global::Avalonia.Controls.TextBlock textBlock24 = textBlock23;
             textBlock4 = textBlock24;
-            context.PushParent((object)textBlock4);
+            context.PushParent(textBlock4);
             global::Avalonia.Controls.TextBlock textBlock25 = textBlock4;
             global::Avalonia.Controls.TextBlock textBlock26 = textBlock4;
             textProperty = global::Avalonia.Controls.TextBlock.TextProperty;
@@ -336,25 +336,25 @@ public partial class MainWindow : Window
             // PropertyChanged like the header values.
             global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension8 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeNotes(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider8 = context;
-            context.ProvideTargetProperty = (object)global::Avalonia.Controls.TextBlock.TextProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding8 = compiledBindingExtension8.ProvideValue((global::System.IServiceProvider)provider8);
-            context.ProvideTargetProperty = (object)null;
-            ((global::Avalonia.AvaloniaObject)textBlock26).Bind((global::Avalonia.AvaloniaProperty)textProperty, (global::Avalonia.Data.BindingBase)compiledBinding8);
+            context.ProvideTargetProperty = global::Avalonia.Controls.TextBlock.TextProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding8 = compiledBindingExtension8.ProvideValue(provider8);
+            context.ProvideTargetProperty = null;
+            textBlock26.Bind(textProperty, compiledBinding8);
             // Mid gray (133,133,133) at the default size is dimmer than every header value,
             // marking the line as secondary detail.
-            textBlock25.Foreground = (global::Avalonia.Media.IBrush)new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(new global::Avalonia.Media.Color((global::System.Byte)255, (global::System.Byte)133, (byte)133, (byte)133));
+            textBlock25.Foreground = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(new global::Avalonia.Media.Color(255, 133, 133, 133));
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)textBlock24).EndInit();
-            global::Avalonia.Controls.Controls children12 = ((global::Avalonia.Controls.Panel)part2).Children;
+            textBlock24.EndInit();
+            global::Avalonia.Controls.Controls children12 = part2.Children;
             // The entry list is an ItemsControl with no selection, so entries are shown but cannot
             // be picked here.
             global::Avalonia.Controls.ItemsControl itemsControl2 = new global::Avalonia.Controls.ItemsControl();
             global::Avalonia.Controls.ItemsControl itemsControl3 = itemsControl2;
-            ((global::System.ComponentModel.ISupportInitialize)itemsControl2).BeginInit();
-            children12.Add((global::Avalonia.Controls.Control)itemsControl2);
+            itemsControl2.BeginInit();
+            children12.Add(itemsControl2);
             global::Avalonia.Controls.ItemsControl itemsControl4 = itemsControl3;
             global::Avalonia.Controls.ItemsControl part12 = itemsControl4;
-            context.PushParent((object)part12);
+            context.PushParent(part12);
             global::Avalonia.Controls.ItemsControl itemsControl5 = part12;
             global::Avalonia.Controls.ItemsControl itemsControl6 = part12;
             // ItemsSource follows the bound collection, and a null value shows no entries. A
@@ -363,59 +363,59 @@ public partial class MainWindow : Window
             global::Avalonia.StyledProperty<global::System.Collections.IEnumerable> itemsSourceProperty = global::Avalonia.Controls.ItemsControl.ItemsSourceProperty;
             global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension9 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeEntries(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider9 = context;
-            context.ProvideTargetProperty = (object)global::Avalonia.Controls.ItemsControl.ItemsSourceProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding9 = compiledBindingExtension9.ProvideValue((global::System.IServiceProvider)provider9);
-            context.ProvideTargetProperty = (object)null;
-            ((global::Avalonia.AvaloniaObject)itemsControl6).Bind((global::Avalonia.AvaloniaProperty)itemsSourceProperty, (global::Avalonia.Data.BindingBase)compiledBinding9);
+            context.ProvideTargetProperty = global::Avalonia.Controls.ItemsControl.ItemsSourceProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding9 = compiledBindingExtension9.ProvideValue(provider9);
+            context.ProvideTargetProperty = null;
+            itemsControl6.Bind(itemsSourceProperty, compiledBinding9);
             global::Avalonia.Controls.ItemsControl itemsControl7 = itemsControl5;
             // A data template is built here and pushed as parent while its type and content are
             // set.
             global::Avalonia.Markup.Xaml.Templates.DataTemplate dataTemplate2 = new global::Avalonia.Markup.Xaml.Templates.DataTemplate();
             global::Avalonia.Markup.Xaml.Templates.DataTemplate dataTemplate3 = dataTemplate2;
-            context.PushParent((object)dataTemplate3);
+            context.PushParent(dataTemplate3);
             // DataType restricts the template to TradeEntryViewModel items. An item of any other
             // type does not match this template.
-            dataTemplate3.DataType = ((global::System.Type)typeof(TradeEntryViewModel));
+            dataTemplate3.DataType = typeof(TradeEntryViewModel);
             // Content is a deferred factory over BuildOpenTradeEntry that shares this context. The per-entry
             // controls are created whenever the template is applied, not while the card is built.
             dataTemplate3.Content = global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<global::Avalonia.Controls.Control>((global::System.IntPtr)(delegate*<global::System.IServiceProvider, object>)(&CompiledCards.BuildOpenTradeEntry), context);
             context.PopParent();
             // The template is assigned only once it is complete. The ItemsControl uses it for
             // every item in ItemsSource.
-            itemsControl7.ItemTemplate = (global::Avalonia.Controls.Templates.IDataTemplate)dataTemplate2;
+            itemsControl7.ItemTemplate = dataTemplate2;
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)itemsControl4).EndInit();
-            global::Avalonia.Controls.Controls children13 = ((global::Avalonia.Controls.Panel)part2).Children;
+            itemsControl4.EndInit();
+            global::Avalonia.Controls.Controls children13 = part2.Children;
             // This Border holds the optional highlighted row. border4 is reused and from here
             // refers to this row, not the card root, which is still reachable as
             // intermediateRoot3.
             global::Avalonia.Controls.Border border5 = new global::Avalonia.Controls.Border();
             global::Avalonia.Controls.Border border6 = border5;
-            ((global::System.ComponentModel.ISupportInitialize)border5).BeginInit();
-            children13.Add((global::Avalonia.Controls.Control)border5);
+            border5.BeginInit();
+            children13.Add(border5);
             global::Avalonia.Controls.Border border7 = border6;
             border4 = border7;
-            context.PushParent((object)border4);
+            context.PushParent(border4);
             global::Avalonia.Controls.Border border8 = border4;
-            ((global::Avalonia.StyledElement)border8).Classes.Add("entry-row");
+            border8.Classes.Add("entry-row");
             global::Avalonia.Controls.Border border9 = border8;
             // When the bound value is false, the row is not shown and takes no layout space. Its
             // bindings stay attached, so it reappears as soon as the value turns true.
             global::Avalonia.StyledProperty<global::System.Boolean> isVisibleProperty = global::Avalonia.Visual.IsVisibleProperty;
             global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension10 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeHasSummary(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider10 = context;
-            context.ProvideTargetProperty = (object)global::Avalonia.Visual.IsVisibleProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding10 = compiledBindingExtension10.ProvideValue((global::System.IServiceProvider)provider10);
-            context.ProvideTargetProperty = (object)null;
-            ((global::Avalonia.AvaloniaObject)border9).Bind((global::Avalonia.AvaloniaProperty)isVisibleProperty, (global::Avalonia.Data.BindingBase)compiledBinding10);
+            context.ProvideTargetProperty = global::Avalonia.Visual.IsVisibleProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding10 = compiledBindingExtension10.ProvideValue(provider10);
+            context.ProvideTargetProperty = null;
+            border9.Bind(isVisibleProperty, compiledBinding10);
             global::Avalonia.Controls.Border part13 = border8;
             global::Avalonia.Controls.TextBlock textBlock27 = new global::Avalonia.Controls.TextBlock();
             global::Avalonia.Controls.TextBlock textBlock28 = textBlock27;
-            ((global::System.ComponentModel.ISupportInitialize)textBlock27).BeginInit();
-            ((global::Avalonia.Controls.Decorator)part13).Child = (global::Avalonia.Controls.Control)textBlock27;
+            textBlock27.BeginInit();
+            part13.Child = textBlock27;
             global::Avalonia.Controls.TextBlock textBlock29 = textBlock28;
             textBlock4 = textBlock29;
-            context.PushParent((object)textBlock4);
+            context.PushParent(textBlock4);
             global::Avalonia.Controls.TextBlock textBlock30 = textBlock4;
             global::Avalonia.Controls.TextBlock textBlock31 = textBlock4;
             textProperty = global::Avalonia.Controls.TextBlock.TextProperty;
@@ -423,93 +423,93 @@ public partial class MainWindow : Window
             // PropertyChanged whether or not the row is visible.
             global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension11 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeSummaryText(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider11 = context;
-            context.ProvideTargetProperty = (object)global::Avalonia.Controls.TextBlock.TextProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding11 = compiledBindingExtension11.ProvideValue((global::System.IServiceProvider)provider11);
-            context.ProvideTargetProperty = (object)null;
-            ((global::Avalonia.AvaloniaObject)textBlock31).Bind((global::Avalonia.AvaloniaProperty)textProperty, (global::Avalonia.Data.BindingBase)compiledBinding11);
+            context.ProvideTargetProperty = global::Avalonia.Controls.TextBlock.TextProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding11 = compiledBindingExtension11.ProvideValue(provider11);
+            context.ProvideTargetProperty = null;
+            textBlock31.Bind(textProperty, compiledBinding11);
             // Near-white (243,243,243) and semibold, the row text matches the first header value
             // so it stands out from the gray list around it.
-            textBlock30.Foreground = (global::Avalonia.Media.IBrush)new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(new global::Avalonia.Media.Color((global::System.Byte)255, (global::System.Byte)243, (byte)243, (byte)243));
+            textBlock30.Foreground = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(new global::Avalonia.Media.Color(255, 243, 243, 243));
             textBlock30.FontWeight = global::Avalonia.Media.FontWeight.SemiBold;
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)textBlock29).EndInit();
+            textBlock29.EndInit();
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)border7).EndInit();
-            global::Avalonia.Controls.Controls children14 = ((global::Avalonia.Controls.Panel)part2).Children;
+            border7.EndInit();
+            global::Avalonia.Controls.Controls children14 = part2.Children;
             // The action row is the outer stack's last child and holds the two add buttons.
             global::Avalonia.Controls.StackPanel stackPanel13 = new global::Avalonia.Controls.StackPanel();
             global::Avalonia.Controls.StackPanel stackPanel14 = stackPanel13;
-            ((global::System.ComponentModel.ISupportInitialize)stackPanel13).BeginInit();
-            children14.Add((global::Avalonia.Controls.Control)stackPanel13);
+            stackPanel13.BeginInit();
+            children14.Add(stackPanel13);
             global::Avalonia.Controls.StackPanel stackPanel15 = stackPanel14;
             // part3 is reused here for the action row. The outer stack stays reachable through
             // part2.
             part3 = stackPanel15;
-            context.PushParent((object)part3);
+            context.PushParent(part3);
             // Horizontal and right-aligned, the stack sizes to its two buttons and sits at the
             // card's right edge instead of stretching. The buttons are 8 pixels apart.
             part3.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
-            ((global::Avalonia.Layout.Layoutable)part3).HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Right;
-            part3.Spacing = (global::System.Double)8.0;
+            part3.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Right;
+            part3.Spacing = 8.0;
             global::Avalonia.Controls.StackPanel part14 = part3;
             global::Avalonia.Controls.StackPanel stackPanel16 = part3;
-            global::Avalonia.Controls.Controls children15 = ((global::Avalonia.Controls.Panel)part3).Children;
+            global::Avalonia.Controls.Controls children15 = part3.Children;
             global::Avalonia.Controls.Button button14 = new global::Avalonia.Controls.Button();
             global::Avalonia.Controls.Button button15 = button14;
-            ((global::System.ComponentModel.ISupportInitialize)button14).BeginInit();
-            children15.Add((global::Avalonia.Controls.Control)button14);
+            button14.BeginInit();
+            children15.Add(button14);
             global::Avalonia.Controls.Button button16 = button15;
             part11 = button16;
-            context.PushParent((object)part11);
+            context.PushParent(part11);
             global::Avalonia.Controls.Button button17 = part11;
             // The secondary class lets styles show this button as less prominent than the exit
             // button beside it.
             button17.Classes.Add("secondary");
             // The label is fixed text, unlike the attachments button whose face is bound.
-            button17.Content = (object)"Add While";
+            button17.Content = "Add While";
             global::Avalonia.StyledProperty<global::System.Windows.Input.ICommand> commandProperty3 = global::Avalonia.Controls.Button.CommandProperty;
             // The mid-trade entry command binds through the property from XamlIlHelpers.TradeAddWhileCommand.
             // CanExecute controls whether this button is enabled.
             global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension12 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeAddWhileCommand(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider12 = context;
-            context.ProvideTargetProperty = (object)global::Avalonia.Controls.Button.CommandProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding12 = compiledBindingExtension12.ProvideValue((global::System.IServiceProvider)provider12);
-            context.ProvideTargetProperty = (object)null;
-            ((global::Avalonia.AvaloniaObject)button17).Bind((global::Avalonia.AvaloniaProperty)commandProperty3, (global::Avalonia.Data.BindingBase)compiledBinding12);
+            context.ProvideTargetProperty = global::Avalonia.Controls.Button.CommandProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding12 = compiledBindingExtension12.ProvideValue(provider12);
+            context.ProvideTargetProperty = null;
+            button17.Bind(commandProperty3, compiledBinding12);
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)button16).EndInit();
-            global::Avalonia.Controls.Controls children16 = ((global::Avalonia.Controls.Panel)part14).Children;
+            button16.EndInit();
+            global::Avalonia.Controls.Controls children16 = part14.Children;
             global::Avalonia.Controls.Button button18 = new global::Avalonia.Controls.Button();
             global::Avalonia.Controls.Button button19 = button18;
-            ((global::System.ComponentModel.ISupportInitialize)button18).BeginInit();
-            children16.Add((global::Avalonia.Controls.Control)button18);
+            button18.BeginInit();
+            children16.Add(button18);
             global::Avalonia.Controls.Button button20 = button19;
             // part11 now refers to the exit button. The mid-trade button's EndInit has already
             // run.
             part11 = button20;
-            context.PushParent((object)part11);
+            context.PushParent(part11);
             global::Avalonia.Controls.Button button21 = part11;
             // The primary class lets styles mark this as the main action of the row.
             button21.Classes.Add("primary");
-            button21.Content = (object)"Add Exit";
+            button21.Content = "Add Exit";
             global::Avalonia.StyledProperty<global::System.Windows.Input.ICommand> commandProperty4 = global::Avalonia.Controls.Button.CommandProperty;
             // The exit command binds through the property from XamlIlHelpers.TradeAddExitCommand. It is enabled or
             // disabled on its own, separately from the mid-trade button.
             global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension compiledBindingExtension13 = new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(CompiledAvaloniaXaml.XamlIlHelpers.TradeAddExitCommand(), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build());
             global::CompiledAvaloniaXaml.XamlIlContext.Context<global::TradeJournal.Views.MainWindow> provider13 = context;
-            context.ProvideTargetProperty = (object)global::Avalonia.Controls.Button.CommandProperty;
-            global::Avalonia.Data.CompiledBinding compiledBinding13 = compiledBindingExtension13.ProvideValue((global::System.IServiceProvider)provider13);
-            context.ProvideTargetProperty = (object)null;
-            ((global::Avalonia.AvaloniaObject)button21).Bind((global::Avalonia.AvaloniaProperty)commandProperty4, (global::Avalonia.Data.BindingBase)compiledBinding13);
+            context.ProvideTargetProperty = global::Avalonia.Controls.Button.CommandProperty;
+            global::Avalonia.Data.CompiledBinding compiledBinding13 = compiledBindingExtension13.ProvideValue(provider13);
+            context.ProvideTargetProperty = null;
+            button21.Bind(commandProperty4, compiledBinding13);
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)button20).EndInit();
+            button20.EndInit();
             // Closing the action row returns the parent stack to the outer stack.
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)stackPanel15).EndInit();
+            stackPanel15.EndInit();
             // Popping the outer stack before its EndInit leaves only the root Border on the parent
             // stack.
             context.PopParent();
-            ((global::System.ComponentModel.ISupportInitialize)part2).EndInit();
+            part2.EndInit();
             // This last pop undoes the root push made at the start. EndInit on the root runs after
             // every descendant has finished its own, innermost first.
             context.PopParent();
