@@ -2,7 +2,6 @@
  * Code-behind for the journal's main window: it reaches the window's storage provider, asks the
  * user to confirm an overwrite, and builds balance-entry cards in code.
  */
-#pragma warning disable CS0105
 using System;
 using System.Linq;
 using Avalonia;

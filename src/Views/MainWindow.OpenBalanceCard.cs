@@ -38,8 +38,7 @@ partial class MainWindow : global::Avalonia.Controls.Window
                 context.ProvideTargetProperty = property;
                 var value = binding.ProvideValue(context);
                 context.ProvideTargetProperty = null;
-                // The cast assumes ProvideValue returned a binding rather than a plain value.
-                target.Bind(property, (BindingBase)value);
+                target.Bind(property, value);
             }
 
             var card = new Border();
