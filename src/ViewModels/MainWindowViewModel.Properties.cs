@@ -1,4 +1,3 @@
-using System.Globalization;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TradeJournal.Models;
@@ -12,11 +11,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private int _selectedTabIndex;
     [ObservableProperty] private bool _hasUnsavedChanges;
 
-    /// <summary>A required amount: current culture without group separators first, then the invariant one, then the current one with them.</summary>
+    /// <summary>A required amount, read like an optional one (TryParseOptionalDecimal) but never empty.</summary>
     private static bool TryParseAmount(string? text, out decimal value)
-        => decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value) ||
-           decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value) ||
-           decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
+    {
+        var parsed = TryParseOptionalDecimal(text, out var amount) && amount.HasValue;
+        value = amount ?? 0;
+        return parsed;
+    }
 
     /// <summary>The settings dialog's state, which its Save and Reset Debt handlers work on.</summary>
     private sealed partial class SettingsDialogState
